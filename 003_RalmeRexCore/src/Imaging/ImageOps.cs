@@ -33,7 +33,7 @@ public static class ImageOps
     }
 
     /// <summary>Scales to an exact size.</summary>
-    /// <remarks><paramref name="quality"/> defaults to bilinear; <see cref="ScaleQuality.Nearest"/> is available for line art.</remarks>
+    /// <remarks><paramref name="quality"/> defaults to bilinear; <see cref="ScaleQuality.Nearest"/> is available for line art, and <see cref="ScaleQuality.Area"/> averages when shrinking (it blends as bilinear when enlarging).</remarks>
     public static RasterImage Resize(RasterImage src, int width, int height, ScaleQuality quality = ScaleQuality.Bilinear)
     {
         if (width == src.Width && height == src.Height) return src;
@@ -47,6 +47,22 @@ public static class ImageOps
                 {
                     int ix = Math.Min(src.Width - 1, (int)(x * sx)), iy = Math.Min(src.Height - 1, (int)(y * sy));
                     System.Buffer.BlockCopy(src.Pixels, iy * src.Stride + ix * 4, dst, o, 4);
+                    continue;
+                }
+                if (quality == ScaleQuality.Area && (sx > 1 || sy > 1))
+                {
+                    // The box of source pixels this output pixel covers, at least one pixel wide.
+                    int bx0 = (int)(x * sx), by0 = (int)(y * sy);
+                    int bx1 = Math.Min(src.Width, Math.Max(bx0 + 1, (int)Math.Ceiling((x + 1) * sx)));
+                    int by1 = Math.Min(src.Height, Math.Max(by0 + 1, (int)Math.Ceiling((y + 1) * sy)));
+                    int n = (bx1 - bx0) * (by1 - by0);
+                    for (int c = 0; c < 4; c++)
+                    {
+                        long sum = 0;
+                        for (int yy = by0; yy < by1; yy++)
+                            for (int xx = bx0; xx < bx1; xx++) sum += src.Pixels[yy * src.Stride + xx * 4 + c];
+                        dst[o + c] = (byte)((sum + n / 2) / n);
+                    }
                     continue;
                 }
                 // Pixel centres are aligned with the half-pixel offset and clamped at zero so the

@@ -19,8 +19,10 @@ public enum DitherMode
 public enum ScaleQuality
 {
     /// <summary>
-    /// Nearest keeps hard pixel edges; Bilinear blends neighboring pixels.
+    /// Nearest keeps hard pixel edges; Bilinear blends neighboring pixels; Area averages every
+    /// source pixel an output pixel covers, for downscaling photos.
     /// </summary>
     Nearest,
     Bilinear,
+    Area,
 }

@@ -3,19 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace RalmeRex.Core.Languages;
 
-/// <summary>The raw printer languages the program can name.</summary>
-public enum PrinterLanguage
-{
-    Unknown,
-    Zpl,
-    Epl,
-    Tspl,
-    EscPos,
-    Cpcl,
-    Sbpl,
-    Dpl,
-}
-
 /// <summary>Naming and sniffing of printer languages.</summary>
 public static class PrinterLanguages
 {

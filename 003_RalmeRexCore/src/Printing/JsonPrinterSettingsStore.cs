@@ -190,9 +190,9 @@ public sealed class JsonPrinterSettingsStore : IPrinterSettingsStore
             if (settings.Dpi is { } dpi && (dpi < 72 || dpi > 2400))
                 problems.Add($"{name}: resolution must be 72-2400 dpi.");
 
-            // Parse falling back to Passthrough is taken as "not recognised", so a language string
-            // that maps to Passthrough is reported as unknown.
-            if (settings.Language is { } language && RalmeRex.Core.Languages.PrinterLanguages.Parse(language) == RalmeRex.Core.Languages.PrinterLanguage.Passthrough)
+            // Parse falling back to Unknown is taken as "not recognised", so a language string
+            // that maps to Unknown is reported as unknown.
+            if (settings.Language is { } language && RalmeRex.Core.Languages.PrinterLanguages.Parse(language) == RalmeRex.Core.Languages.PrinterLanguage.Unknown)
                 problems.Add($"{name}: unknown language \"{language}\".");
 
             if (settings.DefaultPreset is { } preset && preset.Length > 100)

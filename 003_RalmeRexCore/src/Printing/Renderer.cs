@@ -34,7 +34,7 @@ public interface IPdfDocument : IDisposable
 public interface IPageSource
 {
     /// <summary>Natural (width, height) in inches.</summary>
-    (double W, double H) NaturalSize { get; }
+    (double WidthIn, double HeightIn) NaturalSize { get; }
 
     /// <summary>Render into a width × height pixel box.</summary>
     RasterImage Render(int widthPx, int heightPx, bool forMonochrome);

@@ -3,21 +3,6 @@ using RalmeRex.Core.Protocol;
 
 namespace RalmeRex.Core.Security;
 
-/// <summary>Outcome of authorizing a session-establishing request or a payload operation.</summary>
-public enum SessionAccess
-{
-    /// <summary>Not authorized.</summary>
-    Refused,
-    /// <summary>Signed request made by a trusted page.</summary>
-    Signed,
-    /// <summary>Allowed by a session grant from a trusted page.</summary>
-    Granted,
-    /// <summary>Allowed by the user (prompt) — only when the user asked for it.</summary>
-    UserAllowed,
-    /// <summary>Allowed by an explicit policy allowlist (no prompt).</summary>
-    PolicyAllowed
-}
-
 /// <summary>Applies the trust policy to a session: certificate validation, origin binding,
 /// session grants, signatures, replay protection, rate limiting and user-prompt fallback.</summary>
 public sealed class AccessGate

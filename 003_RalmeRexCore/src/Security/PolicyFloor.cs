@@ -22,7 +22,7 @@ public static class PolicyFloor
             // Strict when either side is Strict.
             Mode = baseline.Mode == TrustMode.Strict || candidate.Mode == TrustMode.Strict
                 ? TrustMode.Strict
-                : TrustMode.Permissive,
+                : TrustMode.Prompt,
             // Origins stay the customizer's to narrow: dropping one only
             // shrinks the trusted set. Matching is not textual containment,
             // so a candidate entry survives only when a baseline entry
