@@ -214,7 +214,7 @@ public static class CalibrationLabel
     }
 
     /// <summary>Copies a GDI+ ARGB bitmap into the renderer-neutral surface.</summary>
-    private static RasterImage ToRaster(Bitmap bmp, int dpi)
+    internal static RasterImage ToRaster(Bitmap bmp, int dpi)
     {
         var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         try

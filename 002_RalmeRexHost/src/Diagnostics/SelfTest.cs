@@ -219,7 +219,7 @@ internal static class SelfTest
             var page = document.GetPage(0);
             var (width, height) = page.NaturalSize;
             // Drawing a 200x200 page proves the library renders, not just that it loads.
-            var rendered = page.Render(200, 200, preserveAspectRatio: true);
+            var rendered = page.Render(200, 200, forMonochrome: false);
             return new Check("PDFium (PDF rendering)", "ok",
                 $"pdfium resolved; {source}: {document.PageCount.ToString(CultureInfo.InvariantCulture)} page(s), " +
                 $"{width.ToString("0.##", CultureInfo.InvariantCulture)}x{height.ToString("0.##", CultureInfo.InvariantCulture)} in, " +
