@@ -14,7 +14,7 @@ public sealed class RequestEnvelope
     /// <summary>Base64 signature over the payload, for pages with a trusted certificate.</summary>
     public string? Signature { get; set; }
 
-    /// <summary>SHA256, SHA384 or SHA512; null means SHA256.</summary>
+    /// <summary>SHA256, SHA384 or SHA512; null means <see cref="RalmeRex.Core.Security.RequestSigning.DefaultAlgorithm"/>.</summary>
     public string? Algorithm { get; set; }
 }
 
