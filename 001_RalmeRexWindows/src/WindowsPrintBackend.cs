@@ -208,14 +208,14 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
         int driverVersion = GetDriverVersion(printer);
 
         return new PrinterDetails(
-            Name: printerName, DriverName: driverName, PortName: port,
+            Name: printerName, Driver: driverName, Port: port,
             Location: info.Location, Comment: info.Comment,
             IsDefault: string.Equals(printerName, GetDefaultPrinter(), StringComparison.OrdinalIgnoreCase),
-            IsColor: dc.IsColor(), Duplex: dc.SupportsDuplex(),
-            UnifiedDriver: driverVersion >= 4,
-            SupportedDatatypes: GetDatatypes(info.PrintProcessor),
-            Resolutions: dc.Resolutions(), Papers: papers, Bins: dc.BinNames(),
-            Default: def,
+            IsColor: dc.IsColor(), SupportsDuplex: dc.SupportsDuplex(),
+            IsXpsDriver: driverVersion >= 4,
+            Datatypes: GetDatatypes(info.PrintProcessor),
+            Resolutions: dc.Resolutions(), Papers: papers, PaperSources: dc.BinNames(),
+            DefaultPaper: def,
             Profile: PrinterProfiles.Guess(printerName, driverName, port),
             Status: BuildStatus(printerName, info));
     }
@@ -253,10 +253,10 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
                 bool blocked = flags.Any(f => f is "error" or "offline" or "paper-out" or "blocked"
                                                or "user-intervention" or "deleted");
                 list.Add(new JobStatusInfo(
-                    JobId: (int)ji.JobId, PrinterName: printerName,
+                    JobId: (int)ji.JobId, Printer: printerName,
                     Document: Marshal.PtrToStringUni(ji.pDocument) ?? "",
                     Flags: flags, PagesPrinted: (int)ji.PagesPrinted, TotalPages: (int)ji.TotalPages,
-                    IsComplete: done, IsBlocked: blocked));
+                    Done: done, Failed: blocked));
             }
             return list;
         }
