@@ -389,7 +389,7 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
     public byte[] LoadPreset(string printerName, string presetName) => _presets.Load(printerName, presetName);
 
     /// <summary>PRINTER_INFO_2 flattened to managed strings.</summary>
-    private sealed record PrinterRow(string Name, string Driver, string Port, string Comment,
+    internal sealed record PrinterRow(string Name, string Driver, string Port, string Comment,
                                      string Location, string? PrintProcessor,
                                      uint Attributes, uint Status, uint Jobs)
     {
