@@ -1,4 +1,4 @@
 namespace RalmeRex.Core.Printing;
 
 /// <summary>Parameters for a RAW job.</summary>
-public sealed record RawSendOptions(string JobName, string Datatype, string OutputFile, TimeSpan Timeout);
+public sealed record RawSendOptions(string JobName, string Datatype, string? OutputFile, TimeSpan Timeout);
