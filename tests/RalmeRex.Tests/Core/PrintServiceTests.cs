@@ -10,16 +10,16 @@ namespace RalmeRex.Tests.Core;
 public sealed partial class PrintServiceTests : IDisposable
 {
     private const string Label = "^XA^FO20,20^FDHello^FS^XZ";
-    private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("ralmerex-print-");
+    private readonly TempDir _dir = new();
 
-    public void Dispose() => _dir.Delete(recursive: true);
+    public void Dispose() => _dir.Dispose();
 
     private PrintService Service(IPrintBackend backend, IRawNetworkTransport? network = null, string? printersJson = null)
     {
-        var machine = Path.Combine(_dir.FullName, "printers.json");
+        var machine = _dir.File("printers.json");
         if (printersJson is not null) File.WriteAllText(machine, printersJson);
         return new PrintService(backend, new FakeRenderer(), network ?? new FakeBackend(), new DataLoader(new HttpClient()),
-            NullLogger<PrintService>.Instance, new JsonPrinterSettingsStore(machine, Path.Combine(_dir.FullName, "user.json")));
+            NullLogger<PrintService>.Instance, new JsonPrinterSettingsStore(machine, _dir.File("user.json")));
     }
 
     private static PrintParams Zpl(PrinterTarget target) => new() { Printer = target, Data = [new PrintData { Data = Label }] };
@@ -42,7 +42,7 @@ public sealed partial class PrintServiceTests : IDisposable
     [Fact]
     public async Task PrintingToAFileWritesTheBytes()
     {
-        var path = Path.Combine(_dir.FullName, "label.zpl");
+        var path = _dir.File("label.zpl");
 
         var outcome = await Service(new FakeBackend()).PrintAsync(Zpl(new PrinterTarget { File = path }),
             new TrustPolicy { AllowPrintToFile = true }, CancellationToken.None);
@@ -63,7 +63,7 @@ public sealed partial class PrintServiceTests : IDisposable
         {
             "alias" => new PrinterTarget { Alias = value },
             "name" => new PrinterTarget { Name = value },
-            "file" => new PrinterTarget { File = Path.Combine(_dir.FullName, value) },
+            "file" => new PrinterTarget { File = _dir.File(value) },
             _ => new PrinterTarget { Host = value, Port = 9101 },
         };
         // Raw TCP is on for 9100 only, so "port" is refused for its port and "host" for the switch.
@@ -74,7 +74,7 @@ public sealed partial class PrintServiceTests : IDisposable
 
         Assert.Equal(code, error.Code);
         Assert.Empty(backend.Raw);
-        Assert.False(kind == "file" && Directory.EnumerateFiles(_dir.FullName).Any());
+        Assert.False(kind == "file" && Directory.EnumerateFiles(_dir.Path).Any());
     }
 
     [Fact]
