@@ -32,8 +32,8 @@ public sealed partial class PrintService
             PrinterLanguage used;
             if (format == "command")
             {
-                var data = await _loader.LoadBytesAsync(item, options.Encoding, policy, context, ct).ConfigureAwait(false);
-                used = Command(item, data, profile, options.Copies, job, warnings);
+                var data = await _loader.LoadBytesAsync(item, null, policy, context, ct).ConfigureAwait(false);
+                used = Command(item, data, profile, options, job, warnings);
             }
             else
             {
@@ -77,16 +77,16 @@ public sealed partial class PrintService
     }
 
     /// <summary>
-    /// Appends one command item, <paramref name="copies"/> times, and returns its language: the
-    /// stated one, else what the data looks like, else the printer's.
+    /// Appends one command item, options.Copies times, and returns its language: the one stated
+    /// by the item (else by options.Encoding), else what the data looks like, else the printer's.
     /// </summary>
     /// <remarks>
     /// Trim and cut add the language's own page-top and cut routines where it has ones to add
     /// (ESC/POS); other languages set these inside their commands.
     /// </remarks>
-    private static PrinterLanguage Command(PrintData item, byte[] data, PrinterProfile? profile, int copies, Stream job, List<string> warnings)
+    private static PrinterLanguage Command(PrintData item, byte[] data, PrinterProfile? profile, PrintOptions options, Stream job, List<string> warnings)
     {
-        var stated = PrinterLanguages.Parse(item.Options?.Language);
+        var stated = PrinterLanguages.Parse(item.Options?.Language ?? options.Encoding);
         var sniffed = PrinterLanguages.Sniff(data);
         var language = stated != PrinterLanguage.Unknown ? stated
             : sniffed != PrinterLanguage.Unknown ? sniffed
@@ -106,7 +106,7 @@ public sealed partial class PrintService
         {
             warnings.Add($"trim and cut are not added to {language} commands; set them in the commands.");
         }
-        for (var copy = 0; copy < Math.Max(1, copies); copy++)
+        for (var copy = 0; copy < Math.Max(1, options.Copies); copy++)
         {
             if (escPos && item.Options?.Trim == true)
             {
@@ -130,7 +130,7 @@ public sealed partial class PrintService
         TrustPolicy policy, PrintContext context, CancellationToken ct)
     {
         var opts = item.Options ?? new DataOptions();
-        var stated = PrinterLanguages.Parse(opts.Language);
+        var stated = PrinterLanguages.Parse(opts.Language ?? options.Encoding);
         var language = stated != PrinterLanguage.Unknown ? stated : profile?.RawLanguage ?? PrinterLanguage.Unknown;
         if (!GraphicsEncoders.Supports(language))
         {
