@@ -121,7 +121,7 @@ internal static class SelfTest
         // Each weakening is listed, and any one of them fails the check, because a shipped floor
         // must be strict.
         if (baseline.PolicyError is { } policyError) { weakened.Add(policyError); }
-        if (floor.Mode != TrustMode.StrictScopedGrant) { weakened.Add("mode is not strict, so pages can ask the person at the PC"); }
+        if (floor.Mode != TrustMode.Strict) { weakened.Add("mode is not strict, so pages can ask the person at the PC"); }
         if (floor.AllowRememberedDecisions) { weakened.Add("remembered Allow decisions are on"); }
         if (floor.AllowRequestSigning) { weakened.Add("protocol v1 per-request signing is on (full access without a scoped grant)"); }
         if (floor.AllowedUnsignedOrigins.Count > 0) { weakened.Add($"{floor.AllowedUnsignedOrigins.Count} origin(s) allowed with no signature: {string.Join(" ", floor.AllowedUnsignedOrigins)}"); }

@@ -16,7 +16,7 @@ internal static class EffectivePolicy
     public static Result Resolve(EmbeddedBaseline baseline, string policyFile)
     {
         // Without an embedded baseline the operator file is the whole policy; if the file cannot
-        // be read, the result is DenyAll instead of built-in defaults.
+        // be read, the result is the hardened policy instead of built-in defaults.
         if (!baseline.Exists)
         {
             try
@@ -26,7 +26,7 @@ internal static class EffectivePolicy
             }
             catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException or UnauthorizedAccessException)
             {
-                return new Result(new TrustPolicy { Mode = TrustMode.DenyAll }, policyFile,
+                return new Result(TrustPolicy.Hardened(), policyFile,
                     $"{Path.GetFileName(policyFile)}: {ex.Message}", [], []);
             }
         }

@@ -305,8 +305,8 @@ public sealed class Dispatcher
         _history.Add(new JobRecord(
             At: DateTimeOffset.Now,
             Origin: session.Security.OriginText,
-            ClientCn: session.Security.Certificate.IsTrusted ? session.Security.Certificate.CommonName : null,
-            Subject: session.Security.Grant?.Subject,
+            Site: session.Security.Certificate.IsTrusted ? session.Security.Certificate.CommonName : null,
+            User: session.Security.Grant?.Subject,
             Printer: outcome?.Printer ?? request.Printer.Name ?? request.Printer.Host ?? "",
             Alias: request.Printer.Alias,
             Mode: outcome?.Mode ?? (request.Data.FirstOrDefault()?.IsRaw == true ? "raw" : "pixel"),
@@ -315,10 +315,10 @@ public sealed class Dispatcher
             Bytes: outcome?.Bytes ?? 0,
             DurationMs: (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds,
             Status: outcome?.Status ?? "failed",
-            Error: error?.Code,
-            Message: error?.Message,
+            ErrorCode: error?.Code,
+            Error: error?.Message,
             JobIds: outcome?.JobIds ?? [],
-            Warnings: outcome?.Warnings.Count ?? 0));
+            WarningCount: outcome?.Warnings.Count ?? 0));
 
     /// <summary>The methods you can call.</summary>
     public IReadOnlyCollection<string> Calls => Methods.Keys;

@@ -105,7 +105,7 @@ internal static class InstallPlan
             dir,
             exe,
             policyFile,
-            machinePolicyExists ? PolicyOwner.Administrator : PolicyOwner.UserScope,
+            machinePolicyExists ? PolicyOwner.Administrator : PolicyOwner.ThisAccount,
             Path.Combine(dir, "trust", "roots"),
             Path.Combine(roots.UserPrograms, ShortcutName),
             command

@@ -285,7 +285,7 @@ internal static class SelfInstaller
     private static InstallOutcome ReadResult(string resultFile, int exitCode)
     {
         // A missing or unreadable result still leaves an honest failure to show.
-        var target = InstallPlan.For(InstallScope.Machine, InstallRoots.System, enterprisePolicyFilePresent: true, Sealed: Sealed);
+        var target = InstallPlan.For(InstallScope.Machine, InstallRoots.System, machinePolicyExists: true, sealedBuild: Sealed);
         HelperResult? result = null;
         try
         {
@@ -361,7 +361,7 @@ internal static class SelfInstaller
     private static void WritePolicy(InstallTarget target, SetupPayload payload, InstallOutcome outcome)
     {
         // When the policy is built in, or the plan has no policy file, no file is written at all.
-        if (target.Policy == PolicyOwner.Baked || target.PolicyFile is null)
+        if (target.Policy == PolicyOwner.BuiltIntoProgram || target.PolicyFile is null)
         {
             outcome.Steps.Add("Security policy: built into the program, where nothing on this PC can relax it.");
             return;

@@ -269,11 +269,3 @@ internal sealed class SetupPayload
         }
     }
 }
-
-/// <summary>A certificate authority found in or beside the installer, ready to install.</summary>
-internal sealed record PayloadCertificate(
-    string FileName,
-    byte[] Bytes,
-    string Subject,
-    DateTime NotAfter,
-    string Fingerprint);
