@@ -3,7 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using RalmeRex.Core.Printing;
 using RalmeRex.Core.Protocol;
-using RalmeRex.Core.Rendering;
 using RalmeRex.Core.Security;
 using RalmeRex.Host.Security;
 using RalmeRex.Host.Setup;

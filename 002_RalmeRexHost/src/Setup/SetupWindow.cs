@@ -154,7 +154,7 @@ internal sealed class SetupWindow : ThemedDialog
             outcome = new InstallOutcome(
                 preferMachine ? InstallScope.Machine : InstallScope.User,
                 InstallPlan.For(InstallScope.User, InstallRoots.System, false, SelfInstaller.Sealed),
-                PerMachine: false) { Failure = ex.Message };
+                Succeeded: false) { Failure = ex.Message };
         }
 
         // Stored before the result is shown so Run returns this outcome even if the window is

@@ -31,7 +31,7 @@ internal sealed class AboutDialog : ThemedDialog
         // The Version row always shows ProtocolInfo.AgentVersion, not the informational version.
         AddField("Version", Value($"{ProtocolInfo.AgentVersion} · {Codename}"));
         if (build is not null) AddField("Build", Value(build.Length > 12 ? build[..12] : build));
-        AddField("Protocol", Value($"v{ProtocolInfo.Version} (session grants)"));
+        AddField("Protocol", Value($"v{ProtocolInfo.ProtocolVersion} (session grants)"));
         AddField("Runtime", Value(RuntimeInformation.FrameworkDescription));
         AddField("Publisher", Value("TaltaVio Solutions LLC"));
 

@@ -1,4 +1,5 @@
 using RalmeRex.Host.Server;
+using RalmeRex.Host.Ui.Lab;
 
 namespace RalmeRex.Host.Ui;
 

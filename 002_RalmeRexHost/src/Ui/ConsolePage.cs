@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Windows.Forms;
 using RalmeRex.Host.Ui.Controls;
+using RalmeRex.Host.Ui.Lab;
 
 namespace RalmeRex.Host.Ui;
 

@@ -112,10 +112,10 @@ internal sealed class TrayApp : ApplicationContext
             // so the tray updates below stay on the UI thread.
             HealthReport report = Health.Evaluate(await Task.Run<HealthInputs>(_services.CollectHealth));
             _health = report;
-            _tray.Icon = report.Level == HealthLevel.Healthy ? _stableIcon : _alertIcon;
+            _tray.Icon = report.Level == HealthLevel.Stable ? _stableIcon : _alertIcon;
             // When not healthy, the first issue's title is shown, so Issues must be non-empty for
             // any non-healthy level.
-            _tray.Text = Truncate("RalmeRex: " + (report.Level == HealthLevel.Healthy ? report.Summary : report.Issues[0].Title));
+            _tray.Text = Truncate("RalmeRex: " + (report.Level == HealthLevel.Stable ? report.Summary : report.Issues[0].Title));
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
@@ -180,7 +180,7 @@ internal sealed class TrayApp : ApplicationContext
         // Null until the first health check completes.
         menu.Items.Add(new ToolStripLabel(health is null
             ? "Starting…"
-            : health.Level == HealthLevel.Healthy ? health.Headline : health.Issues[0].Title));
+            : health.Level == HealthLevel.Stable ? health.Headline : health.Issues[0].Title));
         menu.Items.Add(new ToolStripSeparator());
 
         menu.Items.Add(new ToolStripMenuItem("Open Lab Console", null, (_, _) => OpenConsole(null))

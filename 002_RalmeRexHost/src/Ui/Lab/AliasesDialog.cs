@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 using RalmeRex.Core.Printing;
 using RalmeRex.Core.Protocol;
-using RalmeRex.Host.Data;
-using RalmeRex.Host.Services;
 using RalmeRex.Host.Ui.Controls;
 
 namespace RalmeRex.Host.Ui.Lab;

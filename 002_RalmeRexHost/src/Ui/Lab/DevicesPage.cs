@@ -153,9 +153,9 @@ internal sealed class DevicesPage : ConsolePage, IDeviceClient
                      .ThenBy(d => d.Product, StringComparer.CurrentCultureIgnoreCase))
         {
             // A claim is matched on vendor and product only, so two identical scales show the same
-            // owner; Client is null when nothing matches.
+            // owner; OwnerId is null when nothing matches.
             var claim = claims.FirstOrDefault(c => c.Device.VendorId == device.VendorId
-                                                   && c.Device.ProductId == device.ProductId).Client;
+                                                   && c.Device.ProductId == device.ProductId).OwnerId;
             _hid.Rows.Add(
                 device.Product.Length > 0 ? device.Product : "(unnamed)",
                 device.Manufacturer,

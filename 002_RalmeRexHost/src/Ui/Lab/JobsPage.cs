@@ -54,7 +54,7 @@ internal sealed class JobsPage : ConsolePage
         _filter.TextChanged += (_, _) => Fill();
         // History can be added to off the UI thread, so the refresh is marshalled through OnUi;
         // the delegate is kept so Dispose can remove the same instance.
-        _added = _ => OnUi(() => _ = RefreshAsync());
+        _added = job => OnUi(() => _ = RefreshAsync());
         Services.History.Added += _added;
     }
 

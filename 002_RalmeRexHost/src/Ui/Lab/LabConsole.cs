@@ -76,7 +76,7 @@ internal sealed class LabConsole : Form
     public void ShowPage(string key)
     {
         if (!_pages.TryGetValue(key, out var next)) return;
-        _nav.Select(key, scroll: false);
+        _nav.Select(key, raise: false);
         // The rail is still synced above so a repeated request keeps the selection right without
         // reloading the page.
         if (ReferenceEquals(_current, next)) return;
@@ -159,7 +159,7 @@ internal sealed class LabConsole : Form
             var index = (int)e.KeyCode - (int)Keys.D1;
             // The index follows dictionary key order, which here matches the order pages were
             // added while none is ever removed.
-            if (index < _pages.Count) ShowPage([.. _pages.Keys][index]);
+            if (index < _pages.Count) ShowPage(_pages.Keys.ElementAt(index));
             e.Handled = true;
         }
         else if (e.KeyCode == Keys.F5 && _current is not null)

@@ -73,7 +73,7 @@ internal sealed class PresetsDialog : ThemedDialog
         var name = Strip(item);
         // The default goes to the user scope where that is allowed, otherwise to the machine
         // scope, which may prompt for or require administrator rights.
-        var scope = SettingsWriter.UserScopeAllowed(_services) ? SettingsScope.CurrentUser : SettingsScope.LocalMachine;
+        var scope = SettingsWriter.UserScopeAllowed(_services) ? SettingsScope.User : SettingsScope.Machine;
         try
         {
             // The writer's result is ignored, and the list reloads either way.

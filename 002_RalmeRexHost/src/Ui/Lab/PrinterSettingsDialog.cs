@@ -46,7 +46,7 @@ internal sealed class PrinterSettingsDialog : ThemedDialog
         _dpi.SelectedIndex = current.Dpi is { } p && Array.IndexOf(Resolutions, p) is var i and >= 0 ? i + 1 : 0;
         AddField("Resolution", _dpi);
 
-        _language.Items.Add("Automatic" + (profile.RawLanguage != PrinterLanguage.Unspecified ? $" ({profile.RawLanguage.ToString().ToUpperInvariant()})" : ""));
+        _language.Items.Add("Automatic" + (profile.RawLanguage != PrinterLanguage.Unknown ? $" ({profile.RawLanguage.ToString().ToUpperInvariant()})" : ""));
         foreach (var name in Languages) _language.Items.Add(name);
         // The saved language is normalised through PrinterLanguages.Parse before it is compared,
         // so a stored alias or a different case still selects its entry; an unmatched value falls

@@ -184,13 +184,13 @@ internal sealed class PrintersPage : ConsolePage
             new("Type", profile.Kind switch
             {
                 PrinterKind.ThermalLabel => "Thermal label printer",
-                PrinterKind.ColourLabel => "Colour label printer",
+                PrinterKind.ColorLabel => "Colour label printer",
                 PrinterKind.Receipt => "Receipt printer",
                 PrinterKind.Office => "Office printer",
                 PrinterKind.Virtual => "Virtual printer (PDF, XPS, fax)",
                 _ => "Unknown",
             }, note: string.IsNullOrEmpty(profile.Notes) ? null : profile.Notes),
-            new("Raw language", profile.RawLanguage != Core.Languages.PrinterLanguage.None
+            new("Raw language", profile.RawLanguage != Core.Languages.PrinterLanguage.Unknown
                 ? profile.RawLanguage.ToString().ToUpperInvariant()
                 : "None known: print documents through the driver",
                 note: settings.Language is null ? null : "Set in this PC's printer settings"),
@@ -278,7 +278,7 @@ internal sealed class PrintersPage : ConsolePage
         _test.Enabled = false;
         try
         {
-            var outcome = await Services.Calibration.PrintTestLabelAsync(row.Printer.Name, width, height);
+            var outcome = await Services.Calibration.PrintTestLabelAsync(row.Printer.Name, width, height, CancellationToken.None);
             var warnings = outcome.Warnings.Count > 0 ? "\n\n" + string.Join("\n", outcome.Warnings) : "";
             MessageBox.Show(this, $"Sent to {outcome.Printer} (job {string.Join(", ", outcome.JobIds)}).{warnings}",
                 "Print test label", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -389,7 +389,7 @@ internal sealed class PrintersPage : ConsolePage
             using (var path = Theme.RoundedRect(chip, chip.Height / 2))
             using (var brush = new SolidBrush(colors.Soft))
                 g.FillPath(brush, path);
-            TextRenderer.DrawText(g, _state, Theme.Small, Rectangle.Round(chip), colors.Foreground,
+            TextRenderer.DrawText(g, _state, Theme.Small, Rectangle.Round(chip), colors.Fore,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
     }
@@ -449,7 +449,7 @@ internal sealed class PrintersPage : ConsolePage
             var dot = LogicalToDeviceUnits(9);
             // Neutral states use the muted colour for the dot rather than the neutral status
             // foreground.
-            using (var brush = new SolidBrush(tone == StatusTone.Neutral ? Theme.Muted : Theme.ForStatus(tone).Foreground))
+            using (var brush = new SolidBrush(tone == StatusTone.Neutral ? Theme.Muted : Theme.ForStatus(tone).Fore))
                 g.FillEllipse(brush, bounds.Left + LogicalToDeviceUnits(10), bounds.Top + LogicalToDeviceUnits(12), dot, dot);
 
             var x = bounds.Left + LogicalToDeviceUnits(28);
@@ -460,14 +460,14 @@ internal sealed class PrintersPage : ConsolePage
             var kind = row.Profile.Kind switch
             {
                 PrinterKind.ThermalLabel => "Thermal label",
-                PrinterKind.ColourLabel => "Colour label",
+                PrinterKind.ColorLabel => "Colour label",
                 PrinterKind.Receipt => "Receipt",
                 PrinterKind.Virtual => "Virtual",
                 PrinterKind.Office => "Office",
                 _ => "Printer",
             };
             var line = new List<string> { state, kind };
-            if (row.Profile.RawLanguage != Core.Languages.PrinterLanguage.None)
+            if (row.Profile.RawLanguage != Core.Languages.PrinterLanguage.Unknown)
                 line.Add(row.Profile.RawLanguage.ToString().ToUpperInvariant());
             if (row.Aliases.Count > 0)
                 line.Add("as " + string.Join(", ", row.Aliases));

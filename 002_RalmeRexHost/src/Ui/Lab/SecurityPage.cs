@@ -1,8 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
-using RalmeRex.Core.Logging;
 using RalmeRex.Core.Security;
 using RalmeRex.Host.Ui.Controls;
-using RalmeRex.Host.Ui.Theme;
 
 namespace RalmeRex.Host.Ui.Lab;
 
@@ -82,7 +80,7 @@ internal sealed class SecurityPage : ConsolePage
                 Services.Policy.LoadError),
 
             new KeyValueCard.Row("Policy", Services.Policy.PolicySource,
-                Services.Policy.PolicyFromBuild ? StatusTone.Good : StatusTone.Neutral,
+                Services.Policy.PolicyFromBuild ? StatusTone.Ok : StatusTone.Neutral,
                 Services.Policy.PolicyFromBuild
                     ? "The policy is compiled into this build. A file on this PC can make it stricter, never looser."
                     : null),
@@ -145,7 +143,7 @@ internal sealed class SecurityPage : ConsolePage
             var stale = c.NextUpdate is { } next && next < now;
             return new KeyValueCard.Row(CommonName(c.Issuer),
                 stale ? $"Out of date since {c.NextUpdate!.Value.ToLocalTime():g}" : $"Current until {(c.NextUpdate is { } n ? n.ToLocalTime().ToString("g") : "(no expiry)")}",
-                stale ? StatusTone.Warn : StatusTone.Good,
+                stale ? StatusTone.Warn : StatusTone.Ok,
                 $"{c.RevokedSerials.Count} revoked · published {c.ThisUpdate.ToLocalTime():g}");
         }).ToList();
         // The placeholder row is added only when no lists were found, so the Downloads row always

@@ -168,20 +168,20 @@ internal sealed class SitesPage : ConsolePage
         var grant = security.Grant;
         (string access, StatusTone tone) = security.Access switch
         {
-            SessionAccess.SessionGrant when grant is not null && grant.IsExpired(DateTimeOffset.UtcNow) => ("Grant expired", StatusTone.Warn),
-            SessionAccess.SessionGrant => ("Session grant", StatusTone.Ok),
-            SessionAccess.SignedRequest => ("Signed requests", StatusTone.Ok),
-            SessionAccess.Trusted => ("Allowed by policy", StatusTone.Ok),
-            SessionAccess.Granted => ("Allowed by you", StatusTone.Warn),
-            SessionAccess.Denied => ("Refused", StatusTone.Bad),
+            SessionAccess.Granted when grant is not null && grant.IsExpired(DateTimeOffset.UtcNow) => ("Grant expired", StatusTone.Warn),
+            SessionAccess.Granted => ("Session grant", StatusTone.Ok),
+            SessionAccess.Signed => ("Signed requests", StatusTone.Ok),
+            SessionAccess.PolicyAllowed => ("Allowed by policy", StatusTone.Ok),
+            SessionAccess.UserAllowed => ("Allowed by you", StatusTone.Warn),
+            SessionAccess.Refused => ("Refused", StatusTone.Bad),
             _ when grant is not null => ("Session grant", StatusTone.Neutral),
             _ => ("Not used yet", StatusTone.Neutral)
         };
         // A grant's own scopes take precedence. Without one, signed or policy-trusted pages may do
         // everything, and a page the user allowed gets only the promptable scopes.
         var scopes = grant is not null ? Describe(grant.Scopes)
-            : security.Access is SessionAccess.SignedRequest or SessionAccess.Trusted ? "Everything"
-            : security.Access is SessionAccess.Granted ? Describe(Scopes.Promptable) : "—";
+            : security.Access is SessionAccess.Signed or SessionAccess.PolicyAllowed ? "Everything"
+            : security.Access is SessionAccess.UserAllowed ? Describe(Scopes.Promptable) : "—";
         var row = _sessions.Rows.Add(s.Id, security.OriginText,
             security.Certificate.IsTrusted ? security.Certificate.CommonName ?? "Verified" : "Not verified",
             access, scopes, grant?.Subject ?? "—",
@@ -190,9 +190,8 @@ internal sealed class SitesPage : ConsolePage
             security.Requests.ToString(CultureInfo.CurrentCulture));
         if (tone != StatusTone.Neutral)
         {
-            // Neutral rows keep the grid's default colour; other tones take the status colour's
-            // background as the text colour.
-            _sessions.Rows[row].Cells["access"].Style.ForeColor = Theme.ForStatus(tone).Back;
+            // Neutral rows keep the grid's default colour; other tones take the status colour.
+            _sessions.Rows[row].Cells["access"].Style.ForeColor = Theme.ForStatus(tone).Fore;
         }
     }
 
