@@ -129,7 +129,8 @@ internal class ThemedDialog : Form
         {
             Text = label, AutoSize = true, Margin = new Padding(0, 7, 16, 6),
         }, 0, row);
-        control.Margin = new Padding(0, 3, 0, hint is null ? 6 : 0);
+        // A plain text value sits on the label's line; an input box is taller, so it starts higher.
+        control.Margin = new Padding(0, control is Label ? 7 : 3, 0, hint is null ? 6 : 0);
         if (hint is null)
         {
             _body.Controls.Add(control, 1, row);
