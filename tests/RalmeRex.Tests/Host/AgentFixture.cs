@@ -73,8 +73,9 @@ public sealed class AgentFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // AgentPaths keeps per-user data under LocalApplicationData, which follows XDG_DATA_HOME here.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "user"));
+        // AgentPaths keeps per-user data under LocalApplicationData, which follows XDG_DATA_HOME here
+        // once that folder exists (for a missing one GetFolderPath gives "", the working directory).
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_root, "user")).FullName);
         var paths = new AgentPaths(PolicyFile, Path.Combine(_root, "trust"));
         var fileLogs = Own(new FileLoggerProvider(paths.LogsDir));
         var loggers = Own(LoggerFactory.Create(b => b.AddProvider(fileLogs)));
