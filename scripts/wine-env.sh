@@ -89,7 +89,7 @@ wine_env_publish() {
         -prune -o -type f -newer "$stamp" -print -quit)" ] && return
     echo "publishing $RALMEREX_PROJECT to $RALMEREX_OUT" >&2
     dotnet publish "$RALMEREX_PROJECT" -c Release -r win-x64 --self-contained -o "$RALMEREX_OUT" \
-        --nologo -v q -clp:NoSummary >&2 && touch "$stamp"
+        --nologo -v q -clp:ErrorsOnly >&2 && touch "$stamp"
 }
 
 # Runs RalmeRex.exe with the given arguments; a crash ends it at once instead of waiting in winedbg.
