@@ -501,7 +501,7 @@ internal static class SelfInstaller
                 }
                 Set("TargetPath", target.ExeFile);
                 Set("WorkingDirectory", target.Directory);
-                Set("IconLocation", target.ExeFile);
+                Set("IconLocation", target.ExeFile + ",0");
                 Set("Description", "RalmeRex Lab Console");
                 link.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null, System.Globalization.CultureInfo.InvariantCulture);
             }
