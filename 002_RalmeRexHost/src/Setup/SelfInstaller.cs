@@ -729,9 +729,11 @@ internal static class SelfInstaller
     /// <summary>Starts the installed agent, in the tray unless the console is to open.</summary>
     public static bool StartAgent(InstallTarget target, bool openConsole)
     {
+        // A per-account policy reaches the agent only through --policy, as in the Run key's command.
+        string policy = target.Policy == PolicyOwner.ThisAccount ? $" --policy \"{target.PolicyFile}\"" : "";
         try
         {
-            using Process? process = Process.Start(new ProcessStartInfo(target.ExeFile, openConsole ? "" : "--tray")
+            using Process? process = Process.Start(new ProcessStartInfo(target.ExeFile, (openConsole ? "" : "--tray") + policy)
             {
                 UseShellExecute = true,
                 WorkingDirectory = target.Directory,
