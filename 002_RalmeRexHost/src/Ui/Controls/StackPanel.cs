@@ -56,6 +56,8 @@ sealed class StackPanel : Panel
             AutoScrollMinSize = new Size(0, neededHeight);
         }
         finally { _laying = false; }
+        // The base layout, which this override replaces, is what shows the scroll bars for that extent.
+        AdjustFormScrollbars(AutoScroll);
     }
 
     protected override void OnResize(EventArgs eventargs)
