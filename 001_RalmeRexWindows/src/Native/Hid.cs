@@ -49,15 +49,18 @@ internal static class Hid
     public static extern void HidD_GetHidGuid(out Guid hidGuid);
 
     [DllImport("hid.dll", ExactSpelling = true, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool HidD_GetAttributes(SafeFileHandle hidDeviceObject, ref HIDD_ATTRIBUTES attributes);
 
     /// <summary>
     /// Every buffer obtained here must later go through HidD_FreePreparsedData.
     /// </summary>
     [DllImport("hid.dll", ExactSpelling = true, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool HidD_GetPreparsedData(SafeFileHandle hidDeviceObject, out nint preparsedData);
 
     [DllImport("hid.dll", ExactSpelling = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool HidD_FreePreparsedData(nint preparsedData);
 
     [DllImport("hid.dll", ExactSpelling = true)]
@@ -67,11 +70,14 @@ internal static class Hid
     /// The string getters write null-terminated UTF-16 into buffer; length is its size in bytes.
     /// </summary>
     [DllImport("hid.dll", ExactSpelling = true, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool HidD_GetSerialNumberString(SafeFileHandle hidDeviceObject, byte[] buffer, int bufferLength);
 
     [DllImport("hid.dll", ExactSpelling = true, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool HidD_GetManufacturerString(SafeFileHandle hidDeviceObject, byte[] buffer, int bufferLength);
 
     [DllImport("hid.dll", ExactSpelling = true, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool HidD_GetProductString(SafeFileHandle hidDeviceObject, byte[] buffer, int bufferLength);
 }
