@@ -110,8 +110,8 @@ internal class ThemedDialog : Form
     public T AddWide<T>(T control) where T : Control
     {
         control.Margin = new Padding(0, 4, 0, 8);
-        // With a fixed column a wide control spans it exactly.
-        if (_width > 0 && !control.AutoSize) control.Width = LogicalToDeviceUnits(_width);
+        // With a fixed column a wide control spans it exactly; a text box's AutoSize is its height only.
+        if (_width > 0 && (!control.AutoSize || control is TextBoxBase)) control.Width = LogicalToDeviceUnits(_width);
         var row = NextRow();
         _body.Controls.Add(control, 0, row);
         _body.SetColumnSpan(control, 2);

@@ -19,10 +19,10 @@ internal sealed class PrinterSettingsDialog : ThemedDialog
     private readonly string _printer;
     private readonly ComboBox _scope;
     private readonly NumericUpDown _x = Mm(), _y = Mm();
-    private readonly ComboBox _dpi = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly ComboBox _language = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly ComboBox _dpi = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 320 };
+    private readonly ComboBox _language = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 320 };
     private readonly NumericUpDown _head = new() { Minimum = 0, Maximum = 400, DecimalPlaces = 1, Increment = 0.5M, Width = 120 };
-    private readonly ComboBox _preset = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly ComboBox _preset = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 320 };
 
     public PrinterSettingsDialog(ConsoleServices services, string printer)
         : base($"Settings for {printer}", "Most printers need none of these. Use them when the driver name doesn't reveal the printer's language or resolution, or to fine-tune position by hand.", 520)
