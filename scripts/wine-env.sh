@@ -93,6 +93,7 @@ wine_env_publish() {
 }
 
 # Runs RalmeRex.exe with the given arguments; a crash ends it at once instead of waiting in winedbg.
+# Write-xor-execute off: under Wine its double mapping fails when a dynamic method's code is freed.
 wine_env_run() {
-    WINEDLLOVERRIDES="winedbg.exe=d" wine_env_display wine "$RALMEREX_OUT/RalmeRex.exe" "$@"
+    WINEDLLOVERRIDES="winedbg.exe=d" DOTNET_EnableWriteXorExecute=0 wine_env_display wine "$RALMEREX_OUT/RalmeRex.exe" "$@"
 }
