@@ -11,7 +11,9 @@ RALMEREX_HOME=${RALMEREX_HOME:-$HOME/.ralmerex}
 export WINEPREFIX=${WINEPREFIX:-$RALMEREX_HOME/wine} WINEDEBUG=${WINEDEBUG:--all}
 LABEL_OUT=${LABEL_OUT:-$RALMEREX_HOME/label-printer.out}
 RALMEREX_PROJECT=${RALMEREX_PROJECT:-$WINE_ENV_REPO/002_RalmeRexHost}
-RALMEREX_OUT=${RALMEREX_OUT:-$WINE_ENV_REPO/out/win-x64}
+# Debian's Wine on an Arm machine runs only Arm64 Windows programs.
+[ "$(uname -m)" = aarch64 ] && WINE_ENV_RID=win-arm64 || WINE_ENV_RID=win-x64
+RALMEREX_OUT=${RALMEREX_OUT:-$WINE_ENV_REPO/out/$WINE_ENV_RID}
 WINE_ENV_SCREEN=${WINE_ENV_SCREEN:-1280x800x24}
 [ "$(id -u)" = 0 ] && WINE_ENV_SUDO= || WINE_ENV_SUDO=sudo
 
@@ -80,7 +82,7 @@ wine_env_printer() {
 
 wine_env_setup() { wine_env_packages && wine_env_prefix && wine_env_printer; }
 
-# A self-contained win-x64 build of $RALMEREX_PROJECT in $RALMEREX_OUT, made again only when a
+# A self-contained build of $RALMEREX_PROJECT in $RALMEREX_OUT, made again only when a
 # file of the source tree is newer than the last one.
 wine_env_publish() {
     local stamp=$RALMEREX_OUT/.published src
@@ -88,7 +90,7 @@ wine_env_publish() {
     [ -f "$stamp" ] && [ -z "$(find "$src" \( -name bin -o -name obj -o -name .git -o -path "$RALMEREX_OUT" \) \
         -prune -o -type f -newer "$stamp" -print -quit)" ] && return
     echo "publishing $RALMEREX_PROJECT to $RALMEREX_OUT" >&2
-    dotnet publish "$RALMEREX_PROJECT" -c Release -r win-x64 --self-contained -o "$RALMEREX_OUT" \
+    dotnet publish "$RALMEREX_PROJECT" -c Release -r "$WINE_ENV_RID" --self-contained -o "$RALMEREX_OUT" \
         --nologo -v q -clp:ErrorsOnly >&2 && touch "$stamp"
 }
 
