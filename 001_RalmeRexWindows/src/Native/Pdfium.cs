@@ -12,13 +12,10 @@ internal static class Pdfium
     private const string Dll = "pdfium.dll";
 
     /// <summary>FPDF_ERR_*, as FPDF_GetLastError reports them.</summary>
-    public const uint FPDF_ERR_SUCCESS = 0;
-    public const uint FPDF_ERR_UNKNOWN = 1;
     public const uint FPDF_ERR_FILE = 2;
     public const uint FPDF_ERR_FORMAT = 3;
     public const uint FPDF_ERR_PASSWORD = 4;
     public const uint FPDF_ERR_SECURITY = 5;
-    public const uint FPDF_ERR_PAGE = 6;
 
     /// <summary>Page rendering flags for FPDF_RenderPageBitmap.</summary>
     public const int FPDF_ANNOT = 0x01;
