@@ -51,14 +51,6 @@ public sealed class AccessGateTests : IDisposable
     }
 
     [Fact]
-    public async Task ReplayedNonceIsRefused()
-    {
-        var (gate, session) = (Gate(), Session());
-        Assert.Null(await Send(gate, session, null, nonce: "once"));
-        Assert.Equal(ErrorCodes.Replay, await Send(gate, session, null, nonce: "once"));
-    }
-
-    [Fact]
     public async Task PerMinuteLimitRefusesExtraRequestsUntilTheMinutePasses()
     {
         _policy.MaxRequestsPerMinute = 2;

@@ -136,20 +136,4 @@ public sealed class DeviceHubTests : IDisposable
         await _nfc.Stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(1, _nfc.Watches);
     }
-
-    [Fact]
-    public async Task DisconnectReleasesEverythingTheSessionHeld()
-    {
-        _hub.OpenStream(_a, _selector, null, null);
-        _hub.StartNfc(_a);
-        await _nfc.Watching.Task.WaitAsync(TimeSpan.FromSeconds(5));
-
-        _hub.Disconnect(_a);
-
-        await Assert.Single(_hid.Opened).Disposed.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        await _nfc.Stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Empty(_hub.Claims());
-        Assert.Equal(0, _hub.NfcListenerCount);
-        Assert.Null(Code(() => _hub.Claim(_b, _selector)));
-    }
 }

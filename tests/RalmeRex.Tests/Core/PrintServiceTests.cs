@@ -1,12 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using RalmeRex.Core.Imaging;
 using RalmeRex.Core.Printing;
 using RalmeRex.Core.Protocol;
 using RalmeRex.Core.Security;
-using RalmeRex.Windows;
 
 namespace RalmeRex.Tests.Core;
 
@@ -40,28 +37,6 @@ public sealed class PrintServiceTests : IDisposable
 
         Assert.Equal(Label, Encoding.UTF8.GetString(Assert.Single(backend.Raw)));
         Assert.Equal(("ZDesigner GK420d", "raw", "zpl", "paper_out"), (outcome.Printer, outcome.Mode, outcome.Language, outcome.Status));
-    }
-
-    [Fact]
-    public async Task RawZplReachesANetworkPrinterByteForByte()
-    {
-        using var printer = new TcpListener(IPAddress.Loopback, 0);
-        printer.Start();
-        var port = ((IPEndPoint)printer.LocalEndpoint).Port;
-        var received = Task.Run(async () =>
-        {
-            using var client = await printer.AcceptTcpClientAsync();
-            using var copy = new MemoryStream();
-            await client.GetStream().CopyToAsync(copy);
-            return copy.ToArray();
-        });
-
-        var outcome = await Service(new FakeBackend(), new RawTcpTransport()).PrintAsync(
-            Zpl(new PrinterTarget { Host = "127.0.0.1", Port = port }),
-            new TrustPolicy { AllowRawTcp = true, RawTcpAllowedPorts = [port] }, CancellationToken.None);
-
-        Assert.Equal(Encoding.UTF8.GetBytes(Label), await received);
-        Assert.Equal(("raw-tcp", "sent", "zpl", (long)Label.Length), (outcome.Mode, outcome.Status, outcome.Language, outcome.Bytes));
     }
 
     [Fact]

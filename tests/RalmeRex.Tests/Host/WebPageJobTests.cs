@@ -6,7 +6,7 @@ using RalmeRex.Core.Security;
 
 namespace RalmeRex.Tests.Host;
 
-/// <summary>One test per web-page job (JOBS.md §1), over a real WebSocket to the agent.</summary>
+/// <summary>One test per job a web page asks of the agent, over a real WebSocket to the agent.</summary>
 [Collection("agent")]
 public sealed class WebPageJobTests(AgentFixture agent)
 {
