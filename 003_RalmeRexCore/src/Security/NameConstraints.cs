@@ -101,11 +101,13 @@ public sealed record NameConstraints(
     public bool Allows(string host)
     {
         host = host.Trim().TrimEnd('.').ToLowerInvariant();
-        // A wildcard host is checked by its base domain, so "*.a.edu" is tested as "a.edu".
-        if (host.StartsWith("*.", StringComparison.Ordinal))
+        // A wildcard host is checked by its base domain, so "*.a.edu" is tested as "a.edu", and
+        // is also refused when an exclusion lies under that base, since it covers those names.
+        var wildcard = host.StartsWith("*.", StringComparison.Ordinal);
+        if (wildcard)
             host = host[2..];
         // Exclusions are checked first and override any permitted match.
-        if (Excluded.Any(e => Within(host, e)))
+        if (Excluded.Any(e => Within(host, e) || wildcard && e.EndsWith("." + host, StringComparison.Ordinal)))
             return false;
         return Permitted.Count == 0 || Permitted.Any(p => Within(host, p));
     }

@@ -30,6 +30,11 @@ public sealed class TrustTests : IDisposable
         Assert.Equal("Shop", result.CommonName);
         Assert.Equal("Shop Ltd", result.Organization);
         Assert.Equal([TestPki.Origin], result.BoundOrigins);
+
+        // A wildcard covers the names an exclusion under its base domain takes out.
+        Assert.False(new NameConstraints([], [".shop.example"]).Allows("*.shop.example"));
+        Assert.False(new NameConstraints([], ["pay.shop.example"]).Allows("*.shop.example"));
+        Assert.True(new NameConstraints([], ["pay.other.example"]).Allows("*.shop.example"));
     }
 
     [Theory]
