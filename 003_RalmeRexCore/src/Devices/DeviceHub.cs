@@ -197,7 +197,12 @@ public sealed class DeviceHub : IDisposable
             try { await _nfc.WatchAsync(new NfcFanOut(this), start.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) { }
             catch (Exception e) { _log.LogError(e, "Badge reader watch failed"); }
-            finally { start.Dispose(); }
+            finally
+            {
+                // A watch that ends on its own clears itself, so a later start launches a new one.
+                lock (_gate) if (_nfcWatch == start) _nfcWatch = null;
+                start.Dispose();
+            }
         });
     }
 

@@ -37,6 +37,7 @@ public sealed class DeviceHubTests : IDisposable
     sealed class FakeNfc : INfcBackend
     {
         public int Watches;
+        public bool EndOnce;
         public TaskCompletionSource<INfcObserver> Watching { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource Stopped { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public IReadOnlyList<NfcReaderInfo> ListReaders() => [new("ACS ACR122U", "pcsc")];
@@ -44,6 +45,7 @@ public sealed class DeviceHubTests : IDisposable
         {
             Interlocked.Increment(ref Watches);
             Watching.TrySetResult(observer);
+            if (EndOnce) { EndOnce = false; return; }   // the reader service stopped on its own
             try { await Task.Delay(Timeout.Infinite, ct); }
             finally { Stopped.TrySetResult(); }
         }
@@ -135,5 +137,17 @@ public sealed class DeviceHubTests : IDisposable
         _hub.StopNfc(_b);
         await _nfc.Stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(1, _nfc.Watches);
+
+        // A watch that ends by itself is launched again by the next start.
+        _nfc.EndOnce = true;
+        _hub.StartNfc(_a);
+        for (var i = 0; i < 100 && _nfc.Watches < 3; i++)
+        {
+            await Task.Delay(20);
+            _hub.StartNfc(_b);
+        }
+        Assert.Equal(3, _nfc.Watches);
+        _hub.Disconnect(_a);
+        _hub.Disconnect(_b);
     }
 }
