@@ -150,7 +150,7 @@ public sealed class JsonPrinterSettingsStore : IPrinterSettingsStore
         var shape = JsonSerializer.Deserialize<FileShape>(json, Options) ?? new FileShape();
         // Rebuilt with a case-insensitive comparer because the deserializer creates dictionaries
         // with its default ordinal comparer. Keys that differ only in case make this constructor
-        // throw ArgumentException, which Load does not catch.
+        // throw ArgumentException, which Load treats as an unreadable file.
         shape.Printers = new Dictionary<string, PrinterSettings>(
             shape.Printers ?? new(), StringComparer.OrdinalIgnoreCase);
         shape.Aliases = new Dictionary<string, string>(
@@ -287,7 +287,7 @@ public sealed class JsonPrinterSettingsStore : IPrinterSettingsStore
                 _cache[file] = (stamp, shape);
                 return shape;
             }
-            catch (Exception ex) when (ex is JsonException or IOException)
+            catch (Exception ex) when (ex is JsonException or IOException or ArgumentException)
             {
                 // Degrade to defaults rather than crash a print server that also owns a queue.
                 return null;

@@ -67,6 +67,10 @@ public class SettingsAndHistoryTests
 
         Assert.Equal(1.0, store.Get("Zebra ZD421")!.OffsetXmm);
         Assert.Equal("Zebra ZD421", store.ResolveAlias("Label"));
+
+        // Keys that differ only in case are unreadable too.
+        File.WriteAllText(store.UserFile, """{ "aliases": { "Label": "A", "label": "B" } }""");
+        Assert.Equal("Zebra ZD421", store.ResolveAlias("Label"));
     }
 
     [Theory]
