@@ -97,9 +97,9 @@ public sealed class DataLoader
     public async Task<string> LoadTextAsync(PrintData item, TrustPolicy policy, PrintContext context,
         CancellationToken ct)
     {
-        // Unlike LoadBytesAsync, this match is exact, so " Plain" falls through and is decoded as
-        // UTF-8 bytes, which gives back the same text.
-        if (item.Flavor is "plain" or "")
+        // Matched as in LoadBytesAsync, so " Plain" also keeps its text rather than being encoded
+        // in its own encoding and then decoded as UTF-8.
+        if (item.Flavor.Trim().ToLowerInvariant() is "plain" or "")
         {
             return item.Data;
         }
