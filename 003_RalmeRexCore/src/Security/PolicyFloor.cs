@@ -129,6 +129,8 @@ public static class PolicyFloor
                 $"the rate limit stays {floored.MaxRequestsPerMinute}/minute");
         if (floored.ClockSkewSeconds != candidate.ClockSkewSeconds)
             records.Add($"clock skew stays {floored.ClockSkewSeconds}s");
+        if (floored.CrlRefreshHours != candidate.CrlRefreshHours)
+            records.Add($"revocation lists stay refreshed every {floored.CrlRefreshHours} hours");
         if (floored.UrlFetchMaxBytes != candidate.UrlFetchMaxBytes)
             records.Add("the download size cap stays");
         if (floored.UrlFetchAllowedHosts.Count != candidate.UrlFetchAllowedHosts.Count)
