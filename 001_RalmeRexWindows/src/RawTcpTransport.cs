@@ -29,13 +29,15 @@ public sealed class RawTcpTransport : IRawNetworkTransport
             drainCts.CancelAfter(TimeSpan.FromSeconds(2));
             try { while (await stream.ReadAsync(scratch, drainCts.Token).ConfigureAwait(false) > 0) { } }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { /* drain is best-effort */ }
+            catch (IOException) { /* a printer may reset the connection once it has the job */ }
             // The full length is returned once the write finishes, whether or not the drain
             // completed.
             return data.Length;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         { throw new ProtocolException("timeout", $"Timed out talking to {host}:{port}.", null); }
-        catch (SocketException e)
+        // A connection that breaks mid-write surfaces from the stream as an IOException.
+        catch (Exception e) when (e is SocketException or IOException)
         { throw new ProtocolException("print_failed", $"Could not reach {host}:{port}: {e.Message}", e); }
     }
 }

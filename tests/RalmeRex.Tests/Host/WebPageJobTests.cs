@@ -75,16 +75,34 @@ public sealed class WebPageJobTests(AgentFixture agent)
         await using var page = await agent.ConnectAsync();
         await page.AuthorizeAsync(agent.Leaf, Scopes.Print);
         var received = ReceiveAsync();
-        var outcome = await page.CallAsync("print", job);
+        var outcome = await page.CallAsync("print", job.DeepClone().AsObject());
         Assert.Equal("raw-tcp", (string?)outcome!["mode"]);
         Assert.Equal("^XA^FO20,20^FDHello^FS^XZ", Encoding.ASCII.GetString(await received));
 
-        async Task<byte[]> ReceiveAsync()
+        // A printer that resets the connection once it has the job has printed it; one that
+        // resets it while the job is being written has not.
+        received = ReceiveAsync(reset: true);
+        Assert.Equal("raw-tcp", (string?)(await page.CallAsync("print", job.DeepClone().AsObject()))!["mode"]);
+        Assert.Equal("^XA^FO20,20^FDHello^FS^XZ", Encoding.ASCII.GetString(await received));
+        job["data"]![0]!["data"] = new string('A', 32 << 20);
+        var refused = ResetMidJobAsync();
+        Assert.Equal("print_failed", await page.ErrorAsync("print", job));
+        await refused;
+
+        async Task<byte[]> ReceiveAsync(bool reset = false)
         {
             using var printer = await agent.NetworkPrinter.AcceptTcpClientAsync();
             using var bytes = new MemoryStream();
             await printer.GetStream().CopyToAsync(bytes);
+            if (reset) printer.Client.Close(0);
             return bytes.ToArray();
+        }
+
+        async Task ResetMidJobAsync()
+        {
+            using var printer = await agent.NetworkPrinter.AcceptTcpClientAsync();
+            await printer.GetStream().ReadExactlyAsync(new byte[1]);
+            printer.Client.Close(0);
         }
     }
 
