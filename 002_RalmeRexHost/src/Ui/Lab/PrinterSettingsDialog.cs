@@ -34,9 +34,10 @@ internal sealed class PrinterSettingsDialog : ThemedDialog
         // The guessed profile only labels the "Automatic" items; it is never saved.
         var profile = PrinterProfiles.Guess(summary.Name, summary.Driver, summary.Port);
 
-        // A saved offset outside the ±20 mm range makes the Value setter throw.
-        _x.Value = (decimal)(current.OffsetXmm ?? 0);
-        _y.Value = (decimal)(current.OffsetYmm ?? 0);
+        // A saved offset outside the ±20 mm range would make the Value setter throw, so it is
+        // shown at the nearer end of the range.
+        _x.Value = Math.Clamp((decimal)(current.OffsetXmm ?? 0), _x.Minimum, _x.Maximum);
+        _y.Value = Math.Clamp((decimal)(current.OffsetYmm ?? 0), _y.Minimum, _y.Maximum);
         AddField("Move across (mm)", _x, "Positive moves the print right.");
         AddField("Move down (mm)", _y, "Positive moves the print down. Calibrate… measures both for you.");
 
