@@ -131,7 +131,9 @@ internal sealed class SitesPage : ConsolePage
         {
             if ((string?)row.Cells["id"].Value == selected)
             {
-                row.Selected = true;
+                // The current cell, not only the highlight, moves back to it: Disconnect reads
+                // CurrentRow.
+                _sessions.CurrentCell = row.Cells["page"];
             }
         }
         // Sized for at least one row even when empty, and at most six before the grid scrolls.
