@@ -84,7 +84,8 @@ internal sealed class CalibrationWizard : ThemedDialog
             // A very large roll at full driver resolution is needlessly slow on screen.
             int dpi = _size.Width * _size.Height * printerDpi * printerDpi <= 4_000_000
                 ? printerDpi : 100;
-            using var stream = new MemoryStream(Windows.Calibration.CalibrationLabel
+            // The stream is left open: an image read from a stream needs it for as long as it lives.
+            var stream = new MemoryStream(Windows.Calibration.CalibrationLabel
                 .ToPng(Windows.Calibration.CalibrationLabel.Render(_size.Width, _size.Height, dpi,
                                                                    _printer)));
             _preview = Image.FromStream(stream);
