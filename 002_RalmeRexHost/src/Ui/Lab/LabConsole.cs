@@ -176,6 +176,8 @@ internal sealed class LabConsole : Form
         {
             Theme.Changed -= OnThemeChanged;
             _refresh.Dispose();
+            // Pages never shown are not in the control tree, so they are disposed here.
+            foreach (var page in _pages.Values.Where(p => p.Parent is null)) page.Dispose();
         }
         base.Dispose(disposing);
     }
