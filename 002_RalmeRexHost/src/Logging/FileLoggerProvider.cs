@@ -83,9 +83,10 @@ public sealed class FileLoggerProvider : ILoggerProvider, IDisposable
     {
         _queue.CompleteAdding();
         // Waits at most two seconds for the queue to drain; lines still queued after that are
-        // lost, and the background thread does not keep the process alive.
-        _writer.Join(TimeSpan.FromSeconds(2));
-        _queue.Dispose();
+        // lost, and the background thread does not keep the process alive. The queue is disposed
+        // only once the writer has finished with it.
+        if (_writer.Join(TimeSpan.FromSeconds(2)))
+            _queue.Dispose();
     }
 
     private sealed class FileLogger(FileLoggerProvider owner, string category) : ILogger
