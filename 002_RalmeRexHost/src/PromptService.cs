@@ -31,12 +31,13 @@ internal sealed class PromptService : IUserPrompt, IDisposable
             // RunContinuationsAsynchronously stops the awaiting code from running inline on the UI
             // thread when the result is set.
             var tcs = new TaskCompletionSource<PromptResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+            PromptDialog? open = null;
             // Post does not block the pool thread while the modal dialog is open.
             _ui.Post(_ =>
             {
                 try
                 {
-                    using var dialog = new PromptDialog(request, _icon());
+                    using var dialog = open = new PromptDialog(request, _icon());
                     dialog.ShowDialog();
                     tcs.TrySetResult(new PromptResult(dialog.Allowed, dialog.Remember));
                 }
@@ -46,9 +47,13 @@ internal sealed class PromptService : IUserPrompt, IDisposable
                 }
             }, null);
 
-            // Cancellation resolves to deny without remembering. Both sides use TrySetResult, so
-            // whichever finishes first wins.
-            using var registration = ct.Register(() => tcs.TrySetResult(new PromptResult(false, false)));
+            // Cancellation resolves to deny without remembering and closes the dialog, queued behind
+            // it on the UI thread. Both sides use TrySetResult, so whichever finishes first wins.
+            using var registration = ct.Register(() =>
+            {
+                tcs.TrySetResult(new PromptResult(false, false));
+                _ui.Post(_ => open?.Close(), null);
+            });
             return await tcs.Task.ConfigureAwait(false);
         }
         finally
