@@ -264,8 +264,9 @@ public sealed class Dispatcher
         ["devices.list"] = new(_ => "see which USB devices are connected", (_, _, _) =>
             Task.Run<JsonNode?>(() => new JsonObject { ["usb"] = ToJson(_devices.ListUsb()), ["hid"] = ToJson(_devices.ListHid()) })),
 
-        ["print"] = new(a =>
-                $"print to {a["printer"]?["name"] ?? a["printer"]?["alias"] ?? a["printer"]?["host"] ?? (JsonNode)"a printer"}",
+        ["print"] = new(a => a["printer"] is JsonObject printer
+                ? $"print to {printer["name"] ?? printer["alias"] ?? printer["host"] ?? (JsonNode)"a printer"}"
+                : "print to a printer",
             async (s, a, ct) =>
             {
                 PrintParams request;
