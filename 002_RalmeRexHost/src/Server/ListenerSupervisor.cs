@@ -86,7 +86,8 @@ public sealed class ListenerSupervisor : IDisposable
         if (!await _gate.WaitAsync(0).ConfigureAwait(false)) return;
         try
         {
-            if (!await server.TryStartAsync().ConfigureAwait(false))
+            // Checked again under the gate: a disconnect may have suspended and stopped meanwhile.
+            if (!_suspended && !await server.TryStartAsync().ConfigureAwait(false))
                 log.LogInformation("Standby: {Reason}", server.StandbyReason);
         }
         catch (Exception ex) { log.LogError(ex, "Could not start listening"); }
