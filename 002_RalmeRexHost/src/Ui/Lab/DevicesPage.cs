@@ -97,6 +97,7 @@ internal sealed class DevicesPage : ConsolePage, IDeviceClient
             OnUi(() =>
             {
                 _consoleScale = null;
+                _testScale.Text = "Read scale";
                 _scaleText = "Stopped";
                 _scaleDetail = data?["message"]?.GetValue<string>() ?? "The scale stopped responding.";
                 _scaleTone = StatusTone.Warn;
@@ -276,6 +277,10 @@ internal sealed class DevicesPage : ConsolePage, IDeviceClient
         }
         _consoleScale = null;
         _testScale.Text = "Read scale";
+        // A test stopped before any reading arrived no longer says it is reading.
+        if (_scaleText == "Reading…")
+            (_scaleText, _scaleDetail) = ("—", "No reading yet");
+        UpdateFacts();
     }
 
     private void ToggleBadge()
