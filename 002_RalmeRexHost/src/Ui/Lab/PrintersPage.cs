@@ -171,7 +171,11 @@ internal sealed class PrintersPage : ConsolePage
         }
 
         _setup.SetRows(SetupRows(row, _selectedDetails));
-        _queue.SetRows(await Task.Run(() => QueueRows(row.Printer.Name)));
+        var queue = await Task.Run(() => QueueRows(row.Printer.Name));
+        // As above, an older queue load never paints over a newer selection.
+        if (IsDisposed || _selected != row.Printer.Name)
+            return;
+        _queue.SetRows(queue);
     }
 
     private static List<KeyValueCard.Row> SetupRows(PrinterRow row, PrinterDetails? details)
