@@ -185,7 +185,14 @@ public sealed class AgentServer
         });
 
         app.Map("/", HandleAsync);
-        await app.StartAsync().ConfigureAwait(false);
+        try { await app.StartAsync().ConfigureAwait(false); }
+        catch
+        {
+            // Nothing is listening: the ports are cleared and the built application released.
+            InsecurePort = SecurePort = null;
+            await app.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         _app = app;
         _log.LogInformation(
