@@ -34,7 +34,11 @@ public sealed class SessionSecurity
     public string Challenge { get; }
     public SessionGrant Grant { get; internal set; }
     public SessionAccess Access { get; internal set; }
-    public DateTimeOffset? LastRequestAt { get { using (_rateGate.EnterScope()) return field; } private set { using (_rateGate.EnterScope()) field = value; } }
+    public DateTimeOffset? LastRequestAt
+    {
+        get { using (_rateGate.EnterScope()) return field; }
+        private set { using (_rateGate.EnterScope()) field = value; }
+    }
     public int Requests => _requests;
 
     internal bool? Decision { get; set; }
