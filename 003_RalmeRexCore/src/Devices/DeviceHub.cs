@@ -69,7 +69,7 @@ public sealed class DeviceHub : IDisposable
         // Enumeration happens outside the lock; a device that vanishes in between only shows up
         // later as a stream failure.
         var device = _hid.List().FirstOrDefault(selector.Matches)
-            ?? throw new ProtocolException("device_not_found",
+            ?? throw new ProtocolException(ErrorCodes.DeviceNotFound,
                 $"No HID device {selector} is connected to this computer.");
 
         lock (_gate)
@@ -79,7 +79,7 @@ public sealed class DeviceHub : IDisposable
                 // Claiming again by the same session is a no-op, not an error.
                 return existing.Client.Id == client.Id
                     ? device
-                    : throw new ProtocolException("device_busy",
+                    : throw new ProtocolException(ErrorCodes.DeviceBusy,
                         $"HID device {selector} is in use by another page or program.");
             }
             _claims[device.Path] = new HidClaim(device, client);
@@ -128,7 +128,7 @@ public sealed class DeviceHub : IDisposable
             // When opening fails, the claim is dropped so the device does not stay locked with no
             // stream.
             Release(client, selector);
-            throw new ProtocolException("device_busy",
+            throw new ProtocolException(ErrorCodes.DeviceBusy,
                 $"HID device {selector} could not be opened: {e.Message}");
         }
         // A size of 0..4096 bytes, where 0 means the whole report; the interval is kept within

@@ -50,7 +50,7 @@ public sealed class DataLoader
         {
             // GetEncoding throws ArgumentException for unknown names; it is mapped to a protocol
             // error so the caller gets bad_request rather than a crash.
-            throw new ProtocolException("bad_request", $"Unknown text encoding '{name}'.");
+            throw new ProtocolException(ErrorCodes.BadRequest, $"Unknown text encoding '{name}'.");
         }
     }
 
@@ -81,7 +81,7 @@ public sealed class DataLoader
 
                 "file" or "url" => await DownloadAsync(item.Data, policy, context, ct).ConfigureAwait(false),
 
-                _ => throw new ProtocolException("bad_request",
+                _ => throw new ProtocolException(ErrorCodes.BadRequest,
                     $"Unknown data flavor '{item.Flavor}'. Use plain, base64, hex or file."),
             };
         }
@@ -89,7 +89,7 @@ public sealed class DataLoader
         {
             // Both base64 and hex decoding raise FormatException, so one handler reports either
             // with the flavor named.
-            throw new ProtocolException("bad_request", $"Print data is not valid {flavor}: {error.Message}", error);
+            throw new ProtocolException(ErrorCodes.BadRequest, $"Print data is not valid {flavor}: {error.Message}", error);
         }
     }
 
@@ -120,13 +120,13 @@ public sealed class DataLoader
     {
         if (!policy.AllowUrlFetch)
         {
-            throw new ProtocolException("not_allowed",
+            throw new ProtocolException(ErrorCodes.NotAllowed,
                 "Downloading print data from URLs is disabled by policy. Send the data as base64 instead.");
         }
 
         if (uri.Scheme is not ("http" or "https"))
         {
-            throw new ProtocolException("bad_request", "File data must be an absolute http(s) URL.");
+            throw new ProtocolException(ErrorCodes.BadRequest, "File data must be an absolute http(s) URL.");
         }
 
         var host = uri.Host;
@@ -143,7 +143,7 @@ public sealed class DataLoader
             return;
         }
 
-        throw new ProtocolException("not_allowed",
+        throw new ProtocolException(ErrorCodes.NotAllowed,
             $"Downloading from {host} is not allowed. Send the data as base64, or add the host to urlFetchAllowedHosts in policy.json.");
     }
 
@@ -158,7 +158,7 @@ public sealed class DataLoader
     {
         if (!Uri.TryCreate(address, UriKind.Absolute, out var uri))
         {
-            throw new ProtocolException("bad_request", "File data must be an absolute http(s) URL.");
+            throw new ProtocolException(ErrorCodes.BadRequest, "File data must be an absolute http(s) URL.");
         }
 
         // Linked to the caller's token so either the caller or the 60-second limit ends the
@@ -184,13 +184,13 @@ public sealed class DataLoader
             catch (HttpRequestException error)
             {
                 throw new ProtocolException(
-                    "download_failed",
+                    ErrorCodes.DownloadFailed,
                     $"Downloading {uri.Host} failed: {error.Message}",
                     error);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                throw new ProtocolException("download_failed", $"Downloading {uri} timed out.");
+                throw new ProtocolException(ErrorCodes.DownloadFailed, $"Downloading {uri} timed out.");
             }
             // Disposes this hop's response at the end of the loop iteration, including when a
             // redirect continues.
@@ -202,7 +202,7 @@ public sealed class DataLoader
                 // With the limit at 5, the sixth redirect that has a Location throws.
                 if (next is not null && hop >= MaxRedirects)
                 {
-                    throw new ProtocolException("download_failed", $"Too many redirects downloading {uri}.");
+                    throw new ProtocolException(ErrorCodes.DownloadFailed, $"Too many redirects downloading {uri}.");
                 }
                 if (next is not null)
                 {
@@ -215,7 +215,7 @@ public sealed class DataLoader
 
             if (!response.IsSuccessStatusCode)
             {
-                throw new ProtocolException("download_failed",
+                throw new ProtocolException(ErrorCodes.DownloadFailed,
                     $"Downloading {uri} failed: HTTP {(int)response.StatusCode} {response.ReasonPhrase}.");
             }
 
@@ -223,7 +223,7 @@ public sealed class DataLoader
             // still enforces the limit.
             if (response.Content.Headers.ContentLength is { } length && length > policy.UrlFetchMaxBytes)
             {
-                throw new ProtocolException("bad_request",
+                throw new ProtocolException(ErrorCodes.BadRequest,
                     $"{uri} is larger than the {policy.UrlFetchMaxBytes / (1024 * 1024)} MB limit.");
             }
 
@@ -241,7 +241,7 @@ public sealed class DataLoader
                 // chunk before the throw.
                 if (buffer.Length > policy.UrlFetchMaxBytes)
                 {
-                    throw new ProtocolException("bad_request",
+                    throw new ProtocolException(ErrorCodes.BadRequest,
                         $"{uri} is larger than the {policy.UrlFetchMaxBytes / (1024 * 1024)} MB limit.");
                 }
             }
@@ -266,7 +266,7 @@ public sealed class DataLoader
         {
             "crlf" => unified.Replace("\n", "\r\n", StringComparison.Ordinal),
             "lf" => unified,
-            _ => throw new ProtocolException("bad_request", $"Unknown lineEndings '{mode}'. Use crlf or lf."),
+            _ => throw new ProtocolException(ErrorCodes.BadRequest, $"Unknown lineEndings '{mode}'. Use crlf or lf."),
         };
     }
 

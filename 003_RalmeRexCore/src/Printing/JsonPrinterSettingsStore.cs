@@ -123,7 +123,7 @@ public sealed class JsonPrinterSettingsStore : IPrinterSettingsStore
         if (!AliasPattern.IsMatch(alias))
         {
             throw new RalmeRex.Core.Protocol.ProtocolException(
-                "bad_request",
+                RalmeRex.Core.Protocol.ErrorCodes.BadRequest,
                 $"Alias \"{alias}\" is invalid. Use 1-40 letters, digits, '-' or '_'.");
         }
     }

@@ -52,14 +52,14 @@ public sealed class AccessGate
         // throttled before anything else is done.
         if (policy.MaxRequestsPerMinute > 0 && !session.TryConsumeRate(policy.MaxRequestsPerMinute, now))
         {
-            throw new ProtocolException("rate_limited", $"Too many requests from {session.OriginText}; slow down and retry in a moment.", null);
+            throw new ProtocolException(ErrorCodes.RateLimited, $"Too many requests from {session.OriginText}; slow down and retry in a moment.", null);
         }
 
         // The block list is checked before the grant signature, so a blocked origin never reaches
         // verification.
         if (IsBlocked(session, policy))
         {
-            throw new ProtocolException("not_allowed", $"{session.OriginText} is blocked by policy.", null);
+            throw new ProtocolException(ErrorCodes.NotAllowed, $"{session.OriginText} is blocked by policy.", null);
         }
 
         var verified = SessionGrant.Verify(grant, signature, algorithm, session, policy, now);
@@ -87,13 +87,13 @@ public sealed class AccessGate
         var stamp = DateTimeOffset.FromUnixTimeMilliseconds(payload.Timestamp);
         if ((now - stamp).Duration() > skew)
         {
-            throw new ProtocolException("expired", "Request timestamp is outside the allowed window. Check the computer's clock.", null);
+            throw new ProtocolException(ErrorCodes.Expired, "Request timestamp is outside the allowed window. Check the computer's clock.", null);
         }
         // A request without a nonce skips replay tracking here. The signed path below refuses such
         // requests.
         if (!string.IsNullOrEmpty(payload.Nonce) && !session.Nonces.TryUse(payload.Nonce))
         {
-            throw new ProtocolException("replay", "This request was already processed (replayed nonce).", null);
+            throw new ProtocolException(ErrorCodes.Replay, "This request was already processed (replayed nonce).", null);
         }
 
         // The session-opening request ends after the timestamp and nonce checks. It is not
@@ -108,7 +108,7 @@ public sealed class AccessGate
         // Allowed scoped requests and grant authorizations draw on the same per-minute budget.
         if (policy.MaxRequestsPerMinute > 0 && !session.TryConsumeRate(policy.MaxRequestsPerMinute, now))
         {
-            throw new ProtocolException("rate_limited", $"Too many requests from {session.OriginText}; slow down and retry in a moment.", null);
+            throw new ProtocolException(ErrorCodes.RateLimited, $"Too many requests from {session.OriginText}; slow down and retry in a moment.", null);
         }
 
         // A block applies even to a session that already holds a valid grant.
@@ -125,11 +125,11 @@ public sealed class AccessGate
             // when stored.
             if (grant.IsExpired(now))
             {
-                throw new ProtocolException("grant_expired", "This page's print session has expired. The page needs a new grant from its site.", null);
+                throw new ProtocolException(ErrorCodes.GrantExpired, "This page's print session has expired. The page needs a new grant from its site.", null);
             }
             if (!grant.Allows(scope))
             {
-                throw new ProtocolException("scope_required", $"This page may not {action}: its session doesn't include the '{scope}' permission. Sign in with an account that has it.", null);
+                throw new ProtocolException(ErrorCodes.ScopeRequired, $"This page may not {action}: its session doesn't include the '{scope}' permission. Sign in with an account that has it.", null);
             }
             return;
         }
@@ -144,12 +144,12 @@ public sealed class AccessGate
             }
             if (string.IsNullOrEmpty(payload.Nonce))
             {
-                throw new ProtocolException("invalid_signature", "Signed requests must include a nonce.", null);
+                throw new ProtocolException(ErrorCodes.InvalidSignature, "Signed requests must include a nonce.", null);
             }
             // The signature covers the raw envelope payload as received, not the parsed payload.
             if (!RequestSigning.Verify(session.Certificate.Leaf, envelope.Payload, envelope.Signature, envelope.Algorithm))
             {
-                throw new ProtocolException("invalid_signature", "The request signature is missing or does not match the site certificate. Sign each request, or authorize the session with a grant.", null);
+                throw new ProtocolException(ErrorCodes.InvalidSignature, "The request signature is missing or does not match the site certificate. Sign each request, or authorize the session with a grant.", null);
             }
             session.Access = SessionAccess.Signed;
             return;
@@ -172,7 +172,7 @@ public sealed class AccessGate
         // else needs the site's proof.
         if (!Scopes.Promptable.Contains(scope))
         {
-            throw new ProtocolException("not_allowed", $"{session.OriginText} can't {action}: only trusted sites with a session grant can.", null);
+            throw new ProtocolException(ErrorCodes.NotAllowed, $"{session.OriginText} can't {action}: only trusted sites with a session grant can.", null);
         }
 
         // Concurrent requests on one session queue here, so the user is asked at most once. The
@@ -223,7 +223,7 @@ public sealed class AccessGate
     private static ProtocolException Refuse(SessionSecurity session, string message)
     {
         session.Access = SessionAccess.Refused;
-        return new ProtocolException("not_allowed", message, null);
+        return new ProtocolException(ErrorCodes.NotAllowed, message, null);
     }
 
     private static bool IsBlocked(SessionSecurity session, TrustPolicy p)

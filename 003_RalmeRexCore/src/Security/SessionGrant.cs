@@ -185,7 +185,7 @@ public sealed record SessionGrant(string Origin, IReadOnlySet<string> Scopes, st
 	}
 
 	private static RalmeRex.Core.Protocol.ProtocolException Invalid(string message) =>
-		new("invalid_grant", message);
+		new(ErrorCodes.InvalidGrant, message);
 
 	private static string? Text(JsonElement root, string name) =>
 		root.TryGetProperty(name, out var element) && element.ValueKind == JsonValueKind.String
