@@ -90,7 +90,7 @@ public static class CertificateFactory
         // The custom update-signing usage is marked critical, so verifiers that do not recognise
         // it must reject the certificate.
         req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
-            new OidCollection { new("2.25.253360493063792808920676242707897484913.2", "RalmeRex update signing") }, true));
+            new OidCollection { new(PkiConstants.UpdateSigningEku, "RalmeRex update signing") }, true));
         req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(req.PublicKey, false));
 
         return Sign(req, issuer, key, TimeSpan.FromDays(365.25 * years));
@@ -113,7 +113,7 @@ public static class CertificateFactory
         req.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
         req.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
         req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
-            new OidCollection { new("2.25.253360493063792808920676242707897484913.1", "RalmeRex request signing") }, false));
+            new OidCollection { new(PkiConstants.RequestSigningEku, "RalmeRex request signing") }, false));
         req.CertificateExtensions.Add(BuildSan(spec.Origins));
         req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(req.PublicKey, false));
         AddCrlDistributionPoints(req, spec.CrlUrls);
@@ -154,7 +154,7 @@ public static class CertificateFactory
         req.CertificateExtensions.Add(new X509KeyUsageExtension(
             X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
         req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
-            new OidCollection { new("1.3.6.1.5.5.7.3.1") }, false));
+            new OidCollection { new(PkiConstants.ServerAuthEku) }, false));
 
         var san = new SubjectAlternativeNameBuilder();
         san.AddDnsName("localhost");

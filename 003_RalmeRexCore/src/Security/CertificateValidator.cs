@@ -1,5 +1,6 @@
 using System.Formats.Asn1;
 using System.Security.Cryptography.X509Certificates;
+using RalmeRex.Core.Pki;
 
 namespace RalmeRex.Core.Security;
 
@@ -206,7 +207,7 @@ public sealed class CertificateValidator
     {
         return cert.Extensions
             .OfType<X509EnhancedKeyUsageExtension>()
-            .Any(e => e.EnhancedKeyUsages.Cast<System.Security.Cryptography.Oid>().Any(o => o.Value == "2.25.253360493063792808920676242707897484913.1"));
+            .Any(e => e.EnhancedKeyUsages.Cast<System.Security.Cryptography.Oid>().Any(o => o.Value == PkiConstants.RequestSigningEku));
     }
 
     private static string? HostOf(string uri)
