@@ -24,7 +24,7 @@ public sealed record LabelLayout
     public int Copies { get; init; } = 1;
     public int? LabelWidthDots { get; init; }
     public int? LabelHeightDots { get; init; }
-    public int Dpi { get; init; } = 203;
+    public int Dpi { get; init; } = PrinterLanguages.DefaultDpi;
     public bool Wrap { get; init; } = true;
     public ZplCompression ZplCompression { get; init; } = ZplCompression.Z64;
     public double? GapMm { get; init; }

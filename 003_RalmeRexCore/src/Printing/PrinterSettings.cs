@@ -59,7 +59,7 @@ public sealed record PrinterSettings
             Dpi = dpi,
             RawLanguage = language is not PrinterLanguage.Unknown ? language : profile.RawLanguage,
             PrintheadDots = HeadWidthMm is { } mm
-                ? (int)Math.Round(mm / 25.4 * (dpi ?? 203))
+                ? (int)Math.Round(mm / 25.4 * (dpi ?? PrinterLanguages.DefaultDpi))
                 : profile.PrintheadDots,
         };
         return applied;
