@@ -54,7 +54,7 @@ public sealed record PrinterSettings
         var language = PrinterLanguages.Parse(Language);
         // The head width is converted at the final pitch, falling back to 203 when none is known,
         // e.g. 104 mm at 203 dpi gives round(4.094 × 203) = 831 dots.
-        var applied = profile with
+        return profile with
         {
             Dpi = dpi,
             RawLanguage = language is not PrinterLanguage.Unknown ? language : profile.RawLanguage,
@@ -62,6 +62,5 @@ public sealed record PrinterSettings
                 ? (int)Math.Round(mm / 25.4 * (dpi ?? PrinterLanguages.DefaultDpi))
                 : profile.PrintheadDots,
         };
-        return applied;
     }
 }

@@ -72,12 +72,11 @@ public sealed record NameConstraints(
                 {
                     // The tag number must be carried into the read, because ReadCharacterString
                     // checks the implicit tag against the one it is given.
-                    int keyword = name.TagValue;
                     // Entries are lower-cased so that the Ordinal comparisons in Within act
                     // case-insensitively on ASCII hostnames.
                     target.Add(subtree.ReadCharacterString(
                         UniversalTagNumber.IA5String,
-                        new Asn1Tag(TagClass.ContextSpecific, keyword)).ToLowerInvariant());
+                        new Asn1Tag(TagClass.ContextSpecific, name.TagValue)).ToLowerInvariant());
                 }
                 else
                 {

@@ -137,8 +137,7 @@ public sealed class TrustStore
         {
             try
             {
-                var bytes = File.ReadAllBytes(file);
-                into.Add(RevocationList.Parse(bytes));
+                into.Add(RevocationList.Parse(File.ReadAllBytes(file)));
             }
             catch (Exception ex)
             {
