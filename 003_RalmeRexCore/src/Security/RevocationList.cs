@@ -35,7 +35,7 @@ public sealed class RevocationList
 	/// <summary>Parse a DER or PEM-encoded CRL.</summary>
 	public static RevocationList Parse(ReadOnlySpan<byte> data)
 	{
-		var certificateList = new AsnReader((PemUtil.TryDecodePem(data, "X509 CRL") ?? data.ToArray()), AsnEncodingRules.DER).ReadSequence();
+		var certificateList = new AsnReader(PemUtil.TryDecodePem(data, "X509 CRL") ?? data.ToArray(), AsnEncodingRules.DER).ReadSequence();
 
 		// CertificateList  ::=  SEQUENCE  {
 		//   tbsCertList          TBSCertList,

@@ -184,7 +184,7 @@ public sealed record SessionGrant(string Origin, IReadOnlySet<string> Scopes, st
 		return new SessionGrant(OriginMatcher.Normalize(grantOrigin), granted, subject, issuedAt, expiresAt);
 	}
 
-	private static RalmeRex.Core.Protocol.ProtocolException Invalid(string message) =>
+	private static ProtocolException Invalid(string message) =>
 		new(ErrorCodes.InvalidGrant, message);
 
 	private static string? Text(JsonElement root, string name) =>
