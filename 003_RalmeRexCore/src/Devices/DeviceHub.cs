@@ -267,29 +267,29 @@ public sealed class DeviceHub : IDisposable
 
     private sealed class NfcFanOut : INfcObserver
     {
-        private DeviceHub vm;
+        private DeviceHub _hub;
 
-        public NfcFanOut(DeviceHub hub) { vm = hub; }
+        public NfcFanOut(DeviceHub hub) { _hub = hub; }
 
         public void CardPresented(string reader, string uid)
         {
-            vm.CardSeen?.Invoke(reader, Ccid.Mask(uid));
+            _hub.CardSeen?.Invoke(reader, Ccid.Mask(uid));
             // A snapshot array lets events go out without holding _gate while clients send.
-            foreach (var client in vm.NfcListeners())
+            foreach (var client in _hub.NfcListeners())
                 client.SendEvent("nfc.card", new JsonObject { ["reader"] = reader, ["uid"] = uid });
         }
 
         public void CardRemoved(string reader)
         {
-            foreach (var client in vm.NfcListeners())
+            foreach (var client in _hub.NfcListeners())
                 client.SendEvent("nfc.removed", new JsonObject { ["reader"] = reader });
         }
 
         public void ReaderProblem(string reader, string message)
         {
-            vm._log.LogWarning("Badge reader {Reader}: {Message}", reader, message);
-            vm.ReaderProblem?.Invoke(reader, message);
-            foreach (var client in vm.NfcListeners())
+            _hub._log.LogWarning("Badge reader {Reader}: {Message}", reader, message);
+            _hub.ReaderProblem?.Invoke(reader, message);
+            foreach (var client in _hub.NfcListeners())
                 client.SendEvent("nfc.error", new JsonObject { ["reader"] = reader, ["message"] = message });
         }
     }
