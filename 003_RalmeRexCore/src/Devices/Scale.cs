@@ -1,5 +1,3 @@
-using SystemMath = System.Math;
-
 namespace RalmeRex.Core.Devices;
 
 /// <summary>
@@ -45,7 +43,7 @@ public static class UsbScale
         var exponent = (sbyte)report[3];
         // Example: bytes 4 and 5 of 0x2C, 0x01 give a count of 300; with exponent -1 that is 30.0.
         // Rounding to 4 places removes floating noise from Pow.
-        var magnitude = SystemMath.Round((report[4] | report[5] << 8) * SystemMath.Pow(10, exponent), 4);
+        var magnitude = Math.Round((report[4] | report[5] << 8) * Math.Pow(10, exponent), 4);
         // Only status 5 flips the sign; the raw count is unsigned, so "under zero" is the sole
         // source of a negative weight.
         return new ScaleReading(report[1] == 5 ? -magnitude : magnitude, unit, status);
