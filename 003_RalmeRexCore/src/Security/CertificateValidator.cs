@@ -73,14 +73,14 @@ public sealed class CertificateValidator
 
         // Every result after the leaf is found carries its details and bound origins, including
         // the final Trusted result.
-        CertificateValidation Fail(CertificateStatus status, string msg) =>
+        CertificateValidation Result(CertificateStatus status, string msg) =>
             new(status, msg, leaf, fp, cn, org, bound.Describe().ToList());
 
         // Configured fingerprints may use any separators or case. For example, "ab:cd" becomes
         // "ABCD" before comparing.
         if (_policy.BlockedCertificateFingerprints.Any(f => NormalizeFingerprint(f) == fp))
         {
-            return Fail(CertificateStatus.Blocked, "This certificate has been blocked by policy.");
+            return Result(CertificateStatus.Blocked, "This certificate has been blocked by policy.");
         }
 
         var now = _clock.GetUtcNow();
@@ -88,17 +88,17 @@ public sealed class CertificateValidator
         // instead of a chain error.
         if (now < leaf.NotBefore.ToUniversalTime())
         {
-            return Fail(CertificateStatus.NotYetValid, $"Certificate is not valid until {leaf.NotBefore:u}.");
+            return Result(CertificateStatus.NotYetValid, $"Certificate is not valid until {leaf.NotBefore:u}.");
         }
         if (now > leaf.NotAfter.ToUniversalTime())
         {
-            return Fail(CertificateStatus.Expired, $"Certificate expired on {leaf.NotAfter:u}.");
+            return Result(CertificateStatus.Expired, $"Certificate expired on {leaf.NotAfter:u}.");
         }
 
         // With no roots the chain could never build, so it is reported as untrusted up front.
         if (_store.Roots.Count == 0)
         {
-            return Fail(CertificateStatus.Untrusted, "No trusted root CA is installed.");
+            return Result(CertificateStatus.Untrusted, "No trusted root CA is installed.");
         }
 
         // Chain + revocation against the local store.
@@ -130,10 +130,10 @@ public sealed class CertificateValidator
             // errors.
             if (flags.Contains(X509ChainStatusFlags.NotTimeValid))
             {
-                return Fail(CertificateStatus.Expired, "A certificate in the chain is outside its validity period.");
+                return Result(CertificateStatus.Expired, "A certificate in the chain is outside its validity period.");
             }
             var detail = string.Join("; ", chain.ChainStatus.Select(s => s.StatusInformation.Trim()).Where(s => s.Length > 0));
-            return Fail(CertificateStatus.Untrusted, $"Certificate does not chain to a trusted root. {detail}".Trim());
+            return Result(CertificateStatus.Untrusted, $"Certificate does not chain to a trusted root. {detail}".Trim());
         }
 
         // Revocation using local CRLs, issuer by issuer along the chain.
@@ -144,12 +144,12 @@ public sealed class CertificateValidator
             var issuerCrls = _store.RevocationLists.Where(crl => crl.IsSignedBy(issuer)).ToList();
             if (issuerCrls.Any(crl => crl.IsRevoked(subject)))
             {
-                return Fail(CertificateStatus.Revoked, $"Certificate '{subject.GetNameInfo(X509NameType.SimpleName, false)}' has been revoked.");
+                return Result(CertificateStatus.Revoked, $"Certificate '{subject.GetNameInfo(X509NameType.SimpleName, false)}' has been revoked.");
             }
             // A CRL without NextUpdate counts as current.
             if (_policy.RequireFreshCrl && !issuerCrls.Any(crl => crl.NextUpdate is null || crl.NextUpdate.Value >= now))
             {
-                return Fail(CertificateStatus.Untrusted, $"No current revocation list from '{issuer.GetNameInfo(X509NameType.SimpleName, false)}' (policy requires fresh CRLs).");
+                return Result(CertificateStatus.Untrusted, $"No current revocation list from '{issuer.GetNameInfo(X509NameType.SimpleName, false)}' (policy requires fresh CRLs).");
             }
         }
 
@@ -170,14 +170,14 @@ public sealed class CertificateValidator
             var refused = subjects.FirstOrDefault(host => !constraints.Allows(host));
             if (refused is not null)
             {
-                return Fail(CertificateStatus.Untrusted, $"'{caCert.GetNameInfo(X509NameType.SimpleName, false)}' may not certify {refused}.");
+                return Result(CertificateStatus.Untrusted, $"'{caCert.GetNameInfo(X509NameType.SimpleName, false)}' may not certify {refused}.");
             }
         }
 
         // Optional request-signing EKU.
         if (_policy.RequireSigningEku && !HasSigningEku(leaf))
         {
-            return Fail(CertificateStatus.WrongUsage, "Certificate is not authorised for RalmeRex request signing.");
+            return Result(CertificateStatus.WrongUsage, "Certificate is not authorised for RalmeRex request signing.");
         }
 
         // Origin binding.
@@ -187,19 +187,19 @@ public sealed class CertificateValidator
             // stage.
             if (origin is null)
             {
-                return Fail(CertificateStatus.OriginMismatch, "The connecting page did not send an Origin.");
+                return Result(CertificateStatus.OriginMismatch, "The connecting page did not send an Origin.");
             }
             if (bound.IsEmpty)
             {
-                return Fail(CertificateStatus.OriginMismatch, "Certificate does not list any allowed origins.");
+                return Result(CertificateStatus.OriginMismatch, "Certificate does not list any allowed origins.");
             }
             if (!OriginMatcher.Matches(bound, origin, _policy.AllowHttpOrigins))
             {
-                return Fail(CertificateStatus.OriginMismatch, $"Certificate is not valid for {OriginMatcher.Normalize(origin)}.");
+                return Result(CertificateStatus.OriginMismatch, $"Certificate is not valid for {OriginMatcher.Normalize(origin)}.");
             }
         }
 
-        return Fail(CertificateStatus.Trusted, "Trusted");
+        return Result(CertificateStatus.Trusted, "Trusted");
     }
 
     /// <summary>True if the certificate's EKU extension contains the RalmeRex request-signing OID.</summary>
