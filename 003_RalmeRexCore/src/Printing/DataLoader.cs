@@ -194,7 +194,7 @@ public sealed class DataLoader
             }
             // Disposes this hop's response at the end of the loop iteration, including when a
             // redirect continues.
-            using var response1 = response;
+            using var hopResponse = response;
 
             if (IsRedirect(response.StatusCode))
             {
