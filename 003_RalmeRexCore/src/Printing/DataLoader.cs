@@ -339,6 +339,6 @@ public sealed class DataLoader
     {
         // Per-operation timeouts, not one client-wide.
         Timeout = Timeout.InfiniteTimeSpan,
-        DefaultRequestHeaders = { UserAgent = { new System.Net.Http.Headers.ProductInfoHeaderValue("RalmeRex", ProtocolInfo.AgentVersion) } },
+        DefaultRequestHeaders = { UserAgent = { new System.Net.Http.Headers.ProductInfoHeaderValue(ProtocolInfo.ProductName, ProtocolInfo.AgentVersion) } },
     };
 }
