@@ -8,8 +8,8 @@ namespace RalmeRex.Core.Devices;
 
 /// <summary>
 /// Central owner of the device bridge. Many sessions share one hub with a hard claim
-/// model: <c>hid.open</c> takes exclusive ownership of one device (a second session gets
-/// <c>device_busy</c>), <c>nfc.start</c> attaches a session to the shared badge
+/// model: <c>hid.claimDevice</c> takes exclusive ownership of one device (a second session gets
+/// <c>device_busy</c>), <c>nfc.startListening</c> attaches a session to the shared badge
 /// watcher (one native task, any number of sessions), and a disconnect releases
 /// everything that session held.
 /// </summary>

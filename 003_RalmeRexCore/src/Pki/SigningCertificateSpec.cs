@@ -16,7 +16,7 @@ public sealed record SigningCertificateSpec
     /// <summary>O field for the cert's Subject DN.</summary>
     public string? Organization { get; init; }
 
-    /// <summary>CA_LEVEL extension encodings to include in the cert.</summary>
+    /// <summary>Origins the cert is bound to; they become its subjectAltName.</summary>
     public IReadOnlyList<string> Origins { get; init; } = Array.Empty<string>();
 
     /// <summary>Cert lifetime in days. Default 825 (≈2.25 years).</summary>

@@ -72,7 +72,7 @@ public sealed class AccessGate
 
     /// <summary>Authorizes an envelope request. On success sets <see cref="SessionSecurity.Access"/>.</summary>
     /// <param name="scope">The permission the request needs, from <see cref="Scopes"/> ("print",
-    /// "fonts:keep"…). It is checked against a session grant; null for the request that opens a
+    /// "printers.read"…). It is checked against a session grant; null for the request that opens a
     /// session (no operation yet), which makes no use of the computer.</param>
     /// <param name="action">Human description of the request, used to ask the user when a page can't authorize itself.</param>
     public async Task AuthorizeAsync(SessionSecurity session, RequestEnvelope envelope, RequestPayload payload, string? scope, string action, CancellationToken ct)
