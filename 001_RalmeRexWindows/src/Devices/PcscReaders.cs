@@ -11,7 +11,7 @@ public static class PcscReaders
 
     public static IReadOnlyList<NfcReaderInfo> List()
     {
-        if (WinSCard.SCardEstablishContext(0, nint.Zero, nint.Zero, out var context) != WinSCard.SCARD_S_SUCCESS)
+        if (WinSCard.SCardEstablishContext(WinSCard.SCARD_SCOPE_USER, nint.Zero, nint.Zero, out var context) != WinSCard.SCARD_S_SUCCESS)
             return Array.Empty<NfcReaderInfo>();
         try
         {
@@ -27,7 +27,7 @@ public static class PcscReaders
     {
         while (!ct.IsCancellationRequested)
         {
-            var rc = WinSCard.SCardEstablishContext(0, nint.Zero, nint.Zero, out var context);
+            var rc = WinSCard.SCardEstablishContext(WinSCard.SCARD_SCOPE_USER, nint.Zero, nint.Zero, out var context);
             if (rc != WinSCard.SCARD_S_SUCCESS) { await Task.Delay(TimeSpan.FromSeconds(3), ct).ConfigureAwait(false); continue; }
 
             try
