@@ -52,7 +52,7 @@ public static class PcscReaders
         // The extra PnP entry's current state carries the reader count in its high word, so it
         // signals when that count changes.
         var states = readers.Select(r => new WinSCard.SCARD_READERSTATE { szReader = r, dwCurrentState = WinSCard.SCARD_STATE_UNAWARE, rgbAtr = new byte[36] })
-            .Append(new WinSCard.SCARD_READERSTATE { szReader = @"\\?PnP?\Notification", dwCurrentState = readers.Count << 16, rgbAtr = new byte[36] })
+            .Append(new WinSCard.SCARD_READERSTATE { szReader = WinSCard.PnpNotification, dwCurrentState = readers.Count << 16, rgbAtr = new byte[36] })
             .ToArray();
         // Indexes match readers and the first states; the PnP entry is last and has no slot.
         var present = new bool[readers.Count];
