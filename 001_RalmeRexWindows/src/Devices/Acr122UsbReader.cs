@@ -96,7 +96,7 @@ public static class Acr122UsbReader
         session.Initialize();
         string? current = null;
         var missed = 0;
-        var selfTest = false;
+        var sevenByteUid = false;
         while (!ct.IsCancellationRequested)
         {
             // If the first command yields no UID, the fallback GET UID alternates between two
@@ -104,8 +104,8 @@ public static class Acr122UsbReader
             var uid = Ccid.ParseUid(session.Exchange(Ccid.Pn532InListPassive));
             if (uid is null)
             {
-                uid = Ccid.ParseUid(session.Exchange(Ccid.GetUid(selfTest ? 7 : 4)));
-                selfTest = !selfTest;
+                uid = Ccid.ParseUid(session.Exchange(Ccid.GetUid(sevenByteUid ? 7 : 4)));
+                sevenByteUid = !sevenByteUid;
             }
 
             if (uid is not null)
