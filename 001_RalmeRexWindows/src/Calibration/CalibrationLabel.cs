@@ -25,7 +25,7 @@ public static class CalibrationLabel
     /// </summary>
     internal static RasterImage Render(double widthIn, double heightIn, int dpi, string printerName, bool title)
     {
-        static string Reading(double ku) => ku.ToString("0.0", CultureInfo.InvariantCulture);
+        static string Reading(double value) => value.ToString("0.0", CultureInfo.InvariantCulture);
 
         // Converts millimetres to device pixels at the label's DPI, e.g. 25.4 mm at 203 dpi is 203
         // px.
