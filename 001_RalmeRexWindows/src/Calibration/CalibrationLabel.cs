@@ -80,7 +80,7 @@ public static class CalibrationLabel
             maxMinorMm = Math.Max(maxMinorMm, 1.0);
             double minorReadingMm = Math.Max(1.6, Math.Min(3.6, maxMinorMm * 0.65));
             using var minorFont = new Font("Arial", Mm(minorReadingMm), FontStyle.Bold, GraphicsUnit.Pixel);
-            double mideno = Math.Min(8, (minorsPerEdge * 0.5) + 2.5);
+            double sideReadingInsetMm = Math.Min(8, (minorsPerEdge * 0.5) + 2.5);
             using var right = new StringFormat { Alignment = StringAlignment.Far };
 
             for (int i = 0; i < minorsPerEdge; i++)
@@ -92,10 +92,10 @@ public static class CalibrationLabel
                 // gives the clipped width.
                 g.FillRectangle(ink, Mm(v), y, Mm(0.5), ticklen); // left
                 g.FillRectangle(ink, w - Mm(v) - Mm(0.5), y, Mm(0.5), ticklen); // right
-                g.DrawString(Reading(v), minorFont, ink, Mm(mideno), y);
+                g.DrawString(Reading(v), minorFont, ink, Mm(sideReadingInsetMm), y);
                 // The right-hand reading is aligned far inside a box ending at the inset,
                 // mirroring the left one.
-                g.DrawString(Reading(v), minorFont, ink, new RectangleF(0, y, w - Mm(mideno), ticklen * 2), right);
+                g.DrawString(Reading(v), minorFont, ink, new RectangleF(0, y, w - Mm(sideReadingInsetMm), ticklen * 2), right);
             }
 
             // Top and bottom ticks begin 15% in from the left, away from the side ticks in the
@@ -119,12 +119,12 @@ public static class CalibrationLabel
             {
                 // The title band starts past the side ticks plus the width of a "0.0" reading, so
                 // it covers neither.
-                float midenoHorizontal = Mm(mideno + 2.0) + g.MeasureString(Reading(0), minorFont).Width;
-                float midenoVertical = Mm(edgeReadingMm + 1.5);
+                float titleInsetX = Mm(sideReadingInsetMm + 2.0) + g.MeasureString(Reading(0), minorFont).Width;
+                float titleInsetY = Mm(edgeReadingMm + 1.5);
                 // Title block: heading, printer name, size/DPI/date and the measuring
                 // instruction; DrawTitle fits it into the band inside the ticks, shrinking
                 // or dropping lines as it must.
-                var dimensions = RectangleF.FromLTRB(midenoHorizontal, midenoVertical, w - midenoHorizontal, h - midenoVertical);
+                var dimensions = RectangleF.FromLTRB(titleInsetX, titleInsetY, w - titleInsetX, h - titleInsetY);
                 // The title sits near 62% of the height; its size runs from wMm/18 mm, held
                 // between 2.2 and 5.5 mm, down to 2 mm, and body text no smaller than 1.5 mm.
                 DrawTitle(g, ink, dimensions, h * 0.62f, Mm(Math.Max(2.2, Math.Min(5.5, wMm / 18))), Mm(2.0), Mm(1.5), [
