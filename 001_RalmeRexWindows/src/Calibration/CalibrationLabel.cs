@@ -51,10 +51,10 @@ public static class CalibrationLabel
             int maxMinorsPerEdge = Math.Clamp((int)(wMm * 0.7 / 6.5), 4, 11);
             // Spacing between top and bottom ticks, capped at 6.5 mm; a 50 mm label gives 35 / 5 =
             // 7, so the cap applies.
-            double fillPct = Math.Min(6.5, wMm * 0.7 / maxMinorsPerEdge);
+            double topTickSpacingMm = Math.Min(6.5, wMm * 0.7 / maxMinorsPerEdge);
             // Reading height is about 42% of the spacing, between 1.4 and 2.8 mm and no more than
             // 7% of the label height.
-            double readingMm = Math.Max(1.4, Math.Min(Math.Min(2.8, fillPct * 0.42), hMm * 0.07));
+            double readingMm = Math.Max(1.4, Math.Min(Math.Min(2.8, topTickSpacingMm * 0.42), hMm * 0.07));
 
             using var font = new Font("Arial", Mm(readingMm), FontStyle.Bold, GraphicsUnit.Pixel);
             double marginMm = Math.Min(6, (maxMinorsPerEdge * 0.5) + 1.0);
@@ -100,12 +100,12 @@ public static class CalibrationLabel
 
             // Top and bottom ticks begin 15% in from the left, away from the side ticks in the
             // corners.
-            double startAtPct = wMm * 0.15;
+            double topTicksStartMm = wMm * 0.15;
             for (int i = 0; i < maxMinorsPerEdge; i++)
             {
                 double v = i * 0.5;
-                float x = Mm(startAtPct + (i * fillPct));
-                float ticklen = Mm(fillPct * 0.6);
+                float x = Mm(topTicksStartMm + (i * topTickSpacingMm));
+                float ticklen = Mm(topTickSpacingMm * 0.6);
 
                 // Top and bottom ticks step inward the same way along the vertical axis.
                 g.FillRectangle(ink, x, Mm(v), ticklen, Mm(0.5));
