@@ -47,23 +47,23 @@ public static class TestLabel
                 g.DrawRectangle(frame, margin, margin, w - 2 * margin, h - 2 * margin);
             }
 
-            float innerMm = margin + Mm(Math.Min(3, minSide * 0.06));
-            float innerW = w - (2 * innerMm);
+            float insetPx = margin + Mm(Math.Min(3, minSide * 0.06));
+            float innerW = w - (2 * insetPx);
 
-            float innerX = innerMm;
+            float innerX = insetPx;
             float titlePx = Math.Clamp(Mm(minSide / 9), Mm(2.5), Mm(7));
             using var title = new Font("Arial", titlePx, FontStyle.Bold, GraphicsUnit.Pixel);
             using var line = new Font("Arial", Math.Max(Mm(1.8), titlePx * 0.42f), FontStyle.Regular, GraphicsUnit.Pixel);
             using var fit = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
 
-            g.DrawString("RALMEREX", title, ink, new RectangleF(innerX, innerMm, innerW, title.Height * 1.2f), fit);
-            float titleY = innerMm + (title.Height * 1.05f);
+            g.DrawString("RALMEREX", title, ink, new RectangleF(innerX, insetPx, innerW, title.Height * 1.2f), fit);
+            float titleY = insetPx + (title.Height * 1.05f);
 
             float smallLinePx = line.Height * 1.15f;
             float barReserve = line.Height * 1.3f;
             // The room left for small lines excludes the gap above the barcode, 5 mm and the
             // reserve for the digits under the bars.
-            float smallLineAvailablePx = h - innerMm - titleY - Mm(1.5) - Mm(5) - barReserve;
+            float smallLineAvailablePx = h - insetPx - titleY - Mm(1.5) - Mm(5) - barReserve;
             int flowableSmallLinesAmount = (int)Math.Floor(smallLineAvailablePx / smallLinePx);
 
             string[] smallLines = [printerName, $"{widthIn:0.##} x {heightIn:0.##} in · {dpi} dpi", "Test label · " + time];
@@ -86,7 +86,7 @@ public static class TestLabel
             {
                 barW = Code39Width("1048596", --narrow); // never run off the label
             }
-            float availableVertical = (h - innerMm) - titleY - barReserve;
+            float availableVertical = (h - insetPx) - titleY - barReserve;
             // On roomy labels the bars take half the space, but never more than 12 mm.
             float barH = Math.Min(Mm(12), availableVertical > Mm(25) ? availableVertical * 0.5f : availableVertical);
             // At 1 px the symbol may still be too wide; then the barcode and its digits are left
@@ -101,7 +101,7 @@ public static class TestLabel
 
             // Three squares below the text: one-pixel hairlines, a checkerboard and solid
             // black, to judge the print's detail and darkness.
-            float square = Math.Min(Mm(10), Math.Min(innerW / 3.4f, h - innerMm - titleY));
+            float square = Math.Min(Mm(10), Math.Min(innerW / 3.4f, h - insetPx - titleY));
             if (square > Mm(3))
             {
                 float x = innerX;
