@@ -200,7 +200,7 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
             // For example, 2100 / 254 ≈ 8.27.
             def = papers.FirstOrDefault(p => p.Id == dm.PaperSize)
                   ?? (dm.PaperWidth > 0 && dm.PaperLength > 0
-                      ? new PaperInfo("Custom", (int)dm.PaperSize, dm.PaperWidth / 254.0, dm.PaperLength / 254.0)
+                      ? new PaperInfo("Custom", dm.PaperSize, dm.PaperWidth / 254.0, dm.PaperLength / 254.0)
                       : null);
         }
         catch (Win32Exception e) { _log.LogDebug(e, "No default DEVMODE for {Printer}", printerName); }
