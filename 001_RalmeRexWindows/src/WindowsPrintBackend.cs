@@ -39,16 +39,16 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
         var list = new List<PrinterSummary>();
         var rows = EnumPrinterInfo2();
         var defaultName = GetDefaultPrinter();
-        foreach (var i in rows)
+        foreach (var row in rows)
         {
-            if (i.Name.Length == 0) continue;
+            if (row.Name.Length == 0) continue;
             list.Add(new PrinterSummary(
-                Name: i.Name,
-                Driver: i.Driver,
-                Port: i.Port,
-                IsDefault: string.Equals(i.Name, defaultName, StringComparison.OrdinalIgnoreCase),
-                IsNetwork: (i.Attributes & 0x10 /*PRINTER_ATTRIBUTE_NETWORK*/) != 0,
-                IsShared: (i.Attributes & 0x08 /*PRINTER_ATTRIBUTE_SHARED*/) != 0));
+                Name: row.Name,
+                Driver: row.Driver,
+                Port: row.Port,
+                IsDefault: string.Equals(row.Name, defaultName, StringComparison.OrdinalIgnoreCase),
+                IsNetwork: (row.Attributes & 0x10 /*PRINTER_ATTRIBUTE_NETWORK*/) != 0,
+                IsShared: (row.Attributes & 0x08 /*PRINTER_ATTRIBUTE_SHARED*/) != 0));
         }
         list.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
 
