@@ -247,8 +247,8 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
                 var flags = JobStatusBits.Where(b => (ji.Status & b.Bit) != 0).Select(b => b.Name).ToList();
                 // Any free-text status from the driver is added as one more flag, so Flags can
                 // hold strings outside JobStatusBits.
-                string? echoed = Marshal.PtrToStringUni(ji.pStatus);
-                if (!string.IsNullOrWhiteSpace(echoed)) flags.Add(echoed!.Trim());
+                string? driverStatus = Marshal.PtrToStringUni(ji.pStatus);
+                if (!string.IsNullOrWhiteSpace(driverStatus)) flags.Add(driverStatus!.Trim());
                 bool done = flags.Contains("printed") || flags.Contains("complete");
                 bool blocked = flags.Any(f => f is "error" or "offline" or "paper-out" or "blocked"
                                                or "user-intervention" or "deleted");
