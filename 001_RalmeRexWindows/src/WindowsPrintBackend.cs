@@ -39,16 +39,16 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
         var list = new List<PrinterSummary>();
         var rows = EnumPrinterInfo2();
         var defaultName = GetDefaultPrinter();
-        foreach (var i in rows)
+        foreach (var row in rows)
         {
-            if (i.Name.Length == 0) continue;
+            if (row.Name.Length == 0) continue;
             list.Add(new PrinterSummary(
-                Name: i.Name,
-                Driver: i.Driver,
-                Port: i.Port,
-                IsDefault: string.Equals(i.Name, defaultName, StringComparison.OrdinalIgnoreCase),
-                IsNetwork: (i.Attributes & 0x10 /*PRINTER_ATTRIBUTE_NETWORK*/) != 0,
-                IsShared: (i.Attributes & 0x08 /*PRINTER_ATTRIBUTE_SHARED*/) != 0));
+                Name: row.Name,
+                Driver: row.Driver,
+                Port: row.Port,
+                IsDefault: string.Equals(row.Name, defaultName, StringComparison.OrdinalIgnoreCase),
+                IsNetwork: (row.Attributes & 0x10 /*PRINTER_ATTRIBUTE_NETWORK*/) != 0,
+                IsShared: (row.Attributes & 0x08 /*PRINTER_ATTRIBUTE_SHARED*/) != 0));
         }
         list.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
 
@@ -200,7 +200,7 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
             // For example, 2100 / 254 ≈ 8.27.
             def = papers.FirstOrDefault(p => p.Id == dm.PaperSize)
                   ?? (dm.PaperWidth > 0 && dm.PaperLength > 0
-                      ? new PaperInfo("Custom", (int)dm.PaperSize, dm.PaperWidth / 254.0, dm.PaperLength / 254.0)
+                      ? new PaperInfo("Custom", dm.PaperSize, dm.PaperWidth / 254.0, dm.PaperLength / 254.0)
                       : null);
         }
         catch (Win32Exception e) { _log.LogDebug(e, "No default DEVMODE for {Printer}", printerName); }
@@ -247,8 +247,8 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
                 var flags = JobStatusBits.Where(b => (ji.Status & b.Bit) != 0).Select(b => b.Name).ToList();
                 // Any free-text status from the driver is added as one more flag, so Flags can
                 // hold strings outside JobStatusBits.
-                string? echoed = Marshal.PtrToStringUni(ji.pStatus);
-                if (!string.IsNullOrWhiteSpace(echoed)) flags.Add(echoed!.Trim());
+                string? driverStatus = Marshal.PtrToStringUni(ji.pStatus);
+                if (!string.IsNullOrWhiteSpace(driverStatus)) flags.Add(driverStatus!.Trim());
                 bool done = flags.Contains("printed") || flags.Contains("complete");
                 bool blocked = flags.Any(f => f is "error" or "offline" or "paper-out" or "blocked"
                                                or "user-intervention" or "deleted");

@@ -25,7 +25,7 @@ public static class CalibrationLabel
     /// </summary>
     internal static RasterImage Render(double widthIn, double heightIn, int dpi, string printerName, bool title)
     {
-        static string Reading(double ku) => ku.ToString("0.0", CultureInfo.InvariantCulture);
+        static string Reading(double value) => value.ToString("0.0", CultureInfo.InvariantCulture);
 
         // Converts millimetres to device pixels at the label's DPI, e.g. 25.4 mm at 203 dpi is 203
         // px.
@@ -51,10 +51,10 @@ public static class CalibrationLabel
             int maxMinorsPerEdge = Math.Clamp((int)(wMm * 0.7 / 6.5), 4, 11);
             // Spacing between top and bottom ticks, capped at 6.5 mm; a 50 mm label gives 35 / 5 =
             // 7, so the cap applies.
-            double fillPct = Math.Min(6.5, wMm * 0.7 / maxMinorsPerEdge);
+            double topTickSpacingMm = Math.Min(6.5, wMm * 0.7 / maxMinorsPerEdge);
             // Reading height is about 42% of the spacing, between 1.4 and 2.8 mm and no more than
             // 7% of the label height.
-            double readingMm = Math.Max(1.4, Math.Min(Math.Min(2.8, fillPct * 0.42), hMm * 0.07));
+            double readingMm = Math.Max(1.4, Math.Min(Math.Min(2.8, topTickSpacingMm * 0.42), hMm * 0.07));
 
             using var font = new Font("Arial", Mm(readingMm), FontStyle.Bold, GraphicsUnit.Pixel);
             double marginMm = Math.Min(6, (maxMinorsPerEdge * 0.5) + 1.0);
@@ -80,7 +80,7 @@ public static class CalibrationLabel
             maxMinorMm = Math.Max(maxMinorMm, 1.0);
             double minorReadingMm = Math.Max(1.6, Math.Min(3.6, maxMinorMm * 0.65));
             using var minorFont = new Font("Arial", Mm(minorReadingMm), FontStyle.Bold, GraphicsUnit.Pixel);
-            double mideno = Math.Min(8, (minorsPerEdge * 0.5) + 2.5);
+            double sideReadingInsetMm = Math.Min(8, (minorsPerEdge * 0.5) + 2.5);
             using var right = new StringFormat { Alignment = StringAlignment.Far };
 
             for (int i = 0; i < minorsPerEdge; i++)
@@ -92,20 +92,20 @@ public static class CalibrationLabel
                 // gives the clipped width.
                 g.FillRectangle(ink, Mm(v), y, Mm(0.5), ticklen); // left
                 g.FillRectangle(ink, w - Mm(v) - Mm(0.5), y, Mm(0.5), ticklen); // right
-                g.DrawString(Reading(v), minorFont, ink, Mm(mideno), y);
+                g.DrawString(Reading(v), minorFont, ink, Mm(sideReadingInsetMm), y);
                 // The right-hand reading is aligned far inside a box ending at the inset,
                 // mirroring the left one.
-                g.DrawString(Reading(v), minorFont, ink, new RectangleF(0, y, w - Mm(mideno), ticklen * 2), right);
+                g.DrawString(Reading(v), minorFont, ink, new RectangleF(0, y, w - Mm(sideReadingInsetMm), ticklen * 2), right);
             }
 
             // Top and bottom ticks begin 15% in from the left, away from the side ticks in the
             // corners.
-            double startAtPct = wMm * 0.15;
+            double topTicksStartMm = wMm * 0.15;
             for (int i = 0; i < maxMinorsPerEdge; i++)
             {
                 double v = i * 0.5;
-                float x = Mm(startAtPct + (i * fillPct));
-                float ticklen = Mm(fillPct * 0.6);
+                float x = Mm(topTicksStartMm + (i * topTickSpacingMm));
+                float ticklen = Mm(topTickSpacingMm * 0.6);
 
                 // Top and bottom ticks step inward the same way along the vertical axis.
                 g.FillRectangle(ink, x, Mm(v), ticklen, Mm(0.5));
@@ -119,12 +119,12 @@ public static class CalibrationLabel
             {
                 // The title band starts past the side ticks plus the width of a "0.0" reading, so
                 // it covers neither.
-                float midenoHorizontal = Mm(mideno + 2.0) + g.MeasureString(Reading(0), minorFont).Width;
-                float midenoVertical = Mm(edgeReadingMm + 1.5);
+                float titleInsetX = Mm(sideReadingInsetMm + 2.0) + g.MeasureString(Reading(0), minorFont).Width;
+                float titleInsetY = Mm(edgeReadingMm + 1.5);
                 // Title block: heading, printer name, size/DPI/date and the measuring
                 // instruction; DrawTitle fits it into the band inside the ticks, shrinking
                 // or dropping lines as it must.
-                var dimensions = RectangleF.FromLTRB(midenoHorizontal, midenoVertical, w - midenoHorizontal, h - midenoVertical);
+                var dimensions = RectangleF.FromLTRB(titleInsetX, titleInsetY, w - titleInsetX, h - titleInsetY);
                 // The title sits near 62% of the height; its size runs from wMm/18 mm, held
                 // between 2.2 and 5.5 mm, down to 2 mm, and body text no smaller than 1.5 mm.
                 DrawTitle(g, ink, dimensions, h * 0.62f, Mm(Math.Max(2.2, Math.Min(5.5, wMm / 18))), Mm(2.0), Mm(1.5), [

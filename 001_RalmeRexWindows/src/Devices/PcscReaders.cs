@@ -11,7 +11,7 @@ public static class PcscReaders
 
     public static IReadOnlyList<NfcReaderInfo> List()
     {
-        if (WinSCard.SCardEstablishContext(0, nint.Zero, nint.Zero, out var context) != WinSCard.SCARD_S_SUCCESS)
+        if (WinSCard.SCardEstablishContext(WinSCard.SCARD_SCOPE_USER, nint.Zero, nint.Zero, out var context) != WinSCard.SCARD_S_SUCCESS)
             return Array.Empty<NfcReaderInfo>();
         try
         {
@@ -27,7 +27,7 @@ public static class PcscReaders
     {
         while (!ct.IsCancellationRequested)
         {
-            var rc = WinSCard.SCardEstablishContext(0, nint.Zero, nint.Zero, out var context);
+            var rc = WinSCard.SCardEstablishContext(WinSCard.SCARD_SCOPE_USER, nint.Zero, nint.Zero, out var context);
             if (rc != WinSCard.SCARD_S_SUCCESS) { await Task.Delay(TimeSpan.FromSeconds(3), ct).ConfigureAwait(false); continue; }
 
             try
@@ -52,7 +52,7 @@ public static class PcscReaders
         // The extra PnP entry's current state carries the reader count in its high word, so it
         // signals when that count changes.
         var states = readers.Select(r => new WinSCard.SCARD_READERSTATE { szReader = r, dwCurrentState = WinSCard.SCARD_STATE_UNAWARE, rgbAtr = new byte[36] })
-            .Append(new WinSCard.SCARD_READERSTATE { szReader = @"\\?PnP?\Notification", dwCurrentState = readers.Count << 16, rgbAtr = new byte[36] })
+            .Append(new WinSCard.SCARD_READERSTATE { szReader = WinSCard.PnpNotification, dwCurrentState = readers.Count << 16, rgbAtr = new byte[36] })
             .ToArray();
         // Indexes match readers and the first states; the PnP entry is last and has no slot.
         var present = new bool[readers.Count];
