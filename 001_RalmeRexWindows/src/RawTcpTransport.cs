@@ -38,6 +38,6 @@ public sealed class RawTcpTransport : IRawNetworkTransport
         { throw new ProtocolException("timeout", $"Timed out talking to {host}:{port}.", null); }
         // A connection that breaks mid-write surfaces from the stream as an IOException.
         catch (Exception e) when (e is SocketException or IOException)
-        { throw new ProtocolException("print_failed", $"Could not reach {host}:{port}: {e.Message}", e); }
+        { throw new ProtocolException(ErrorCodes.PrintFailed, $"Could not reach {host}:{port}: {e.Message}", e); }
     }
 }

@@ -294,7 +294,7 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
         // nothing is aborted.
         int job = StartDocPrinterW(printer.Handle, 1, ref doc);
         if (job <= 0)
-            throw new ProtocolException("print_failed",
+            throw new ProtocolException(ErrorCodes.PrintFailed,
                 $"The spooler refused the job for \"{printerName}\": {new Win32Exception(Marshal.GetLastWin32Error()).Message}");
 
         bool ended = false;
@@ -341,7 +341,7 @@ public sealed partial class WindowsPrintBackend : IPrintBackend
         {
             // Win32 failures reach callers as ProtocolException "print_failed". Other exceptions
             // pass through unchanged.
-            throw new ProtocolException("print_failed", e.Message, e);
+            throw new ProtocolException(ErrorCodes.PrintFailed, e.Message, e);
         }
         finally
         {

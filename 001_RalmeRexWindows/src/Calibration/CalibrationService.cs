@@ -36,7 +36,7 @@ public sealed class CalibrationService
         // going out as unusable bytes.
         if (raw && !GraphicsEncoders.Supports(profile.RawLanguage))
         {
-            throw new ProtocolException("unsupported", "\"" + printer.Name + "\" has no known raw language. Calibrate through the driver, or set its language in printers.json.");
+            throw new ProtocolException(ErrorCodes.Unsupported, "\"" + printer.Name + "\" has no known raw language. Calibrate through the driver, or set its language in printers.json.");
         }
         // A raw pass must be one dot per dot: its own printhead and nothing magnified.
         int dpi = profile.Dpi ?? DriverDpi(printer.Name) ?? 300;

@@ -27,7 +27,7 @@ internal sealed class PrinterHandle : IDisposable
             // Error 1801 becomes a protocol error so callers can report a missing printer
             // differently from other failures.
             Exception ex = error == 1801 // ERROR_INVALID_PRINTER_NAME
-                ? new ProtocolException("printer_not_found", $"Printer \"{name}\" was not found.")
+                ? new ProtocolException(ErrorCodes.PrinterNotFound, $"Printer \"{name}\" was not found.")
                 : new Win32Exception(error, $"Could not open printer \"{name}\".");
             throw ex;
         }

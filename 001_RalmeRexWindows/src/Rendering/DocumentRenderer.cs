@@ -29,7 +29,7 @@ public sealed class DocumentRenderer(WebView2HtmlRenderer html) : IDocumentRende
         }
         catch (ArgumentException ex)
         {
-            throw new ProtocolException("bad_request", "The image could not be decoded: " + ex.Message, ex);
+            throw new ProtocolException(ErrorCodes.BadRequest, "The image could not be decoded: " + ex.Message, ex);
         }
     }
 

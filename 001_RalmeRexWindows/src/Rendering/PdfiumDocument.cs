@@ -51,7 +51,7 @@ internal sealed class PdfiumDocument : IPdfDocument
             {
                 var error = FPDF_GetLastError();
                 pin.Free();
-                throw new ProtocolException("bad_request", "The PDF could not be opened: " + error switch
+                throw new ProtocolException(ErrorCodes.BadRequest, "The PDF could not be opened: " + error switch
                 {
                     FPDF_ERR_FILE or FPDF_ERR_FORMAT => "it is damaged or not a PDF.",
                     FPDF_ERR_PASSWORD => "it is password-protected.",
@@ -87,7 +87,7 @@ internal sealed class PdfiumDocument : IPdfDocument
     {
         ObjectDisposedException.ThrowIf(_document == 0, this);
         var page = FPDF_LoadPage(_document, index);
-        return page != 0 ? page : throw new ProtocolException("bad_request", $"Page {index + 1} of the PDF could not be read.");
+        return page != 0 ? page : throw new ProtocolException(ErrorCodes.BadRequest, $"Page {index + 1} of the PDF could not be read.");
     }
 
     public void Dispose()

@@ -99,8 +99,8 @@ public sealed class WebView2HtmlRenderer : IDisposable
                 if (!result.IsSuccess || result.HttpStatusCode >= 400)
                 {
                     throw isUrl
-                        ? new ProtocolException("download_failed", $"WebView2 could not load {htmlOrUrl}: {(result.IsSuccess ? "HTTP " + result.HttpStatusCode : result.WebErrorStatus)}.")
-                        : new ProtocolException("print_failed", $"WebView2 could not load the HTML: {result.WebErrorStatus}.");
+                        ? new ProtocolException(ErrorCodes.DownloadFailed, $"WebView2 could not load {htmlOrUrl}: {(result.IsSuccess ? "HTTP " + result.HttpStatusCode : result.WebErrorStatus)}.")
+                        : new ProtocolException(ErrorCodes.PrintFailed, $"WebView2 could not load the HTML: {result.WebErrorStatus}.");
                 }
             }
         }
@@ -181,7 +181,7 @@ public sealed class WebView2HtmlRenderer : IDisposable
         && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 
     private static ProtocolException Unsupported(Exception inner) =>
-        new("unsupported", "The WebView2 runtime is not installed on this PC, so HTML cannot be rendered.", inner);
+        new(ErrorCodes.Unsupported, "The WebView2 runtime is not installed on this PC, so HTML cannot be rendered.", inner);
 
     /// <summary>
     /// Closes the browser and ends the thread's message loop. A render still running is left to
