@@ -156,7 +156,7 @@ internal sealed class TrayApp : ApplicationContext
         // it for its own balloon.
         _balloonPage = "jobs";
 
-        string outcome = JobsPage.Result(record).Item1;
+        string outcome = JobsPage.Result(record).Label;
         // Prefers "alias (printer)", then the bare printer name, and falls back to "a printer"
         // when the name is empty.
         string target = record.Alias is { } alias
@@ -174,7 +174,7 @@ internal sealed class TrayApp : ApplicationContext
 
         menu.Items.Add(new ToolStripLabel("RalmeRex")
         {
-            Tag = "header",
+            Tag = MenuRenderer.HeaderTag,
             Margin = new Padding(0, 2, 0, 0),
         });
         // Null until the first health check completes.
