@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using RalmeRex.Core.Protocol;
 using RalmeRex.Host.Ui.Controls;
+using RalmeRex.Host.Ui.Lab;
 
 namespace RalmeRex.Host.Ui;
 
@@ -18,7 +19,7 @@ internal sealed class AboutDialog : ThemedDialog
         "RalmeRex",
         "Silent printing from web pages to the printers on this PC, with certificates you control.", width: 440)
     {
-        AddWide(new MeterPlate { Height = 104, Width = 440 }).Meter.Value = "1.048596";
+        AddWide(new MeterPlate { Height = 104, Width = 440 }).Meter.Value = HealthReport.MeterValue;
 
         var info = typeof(AboutDialog).Assembly
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
