@@ -25,7 +25,7 @@ internal sealed class AboutDialog : ThemedDialog
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? ProtocolInfo.AgentVersion;
         // Takes the text after '+' as the build. For example, "2.1.0+abcdef1234567890" gives
-        // "abcdef1234567890", which line 177 shortens to "abcdef123456". Without a '+', the Build
+        // "abcdef1234567890", which the Build row shortens to "abcdef123456". Without a '+', the Build
         // row is omitted.
         var build = info.Contains('+') ? info[(info.IndexOf('+') + 1)..] : null;
 
