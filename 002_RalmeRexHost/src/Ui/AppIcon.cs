@@ -44,7 +44,7 @@ internal static class AppIcon
 
     /// <summary>A tray size from the live system, so the glyph stays crisp on any display scale.</summary>
     public static Icon ForTray(bool attention = false) =>
-        Create(Math.Max(16, System.Windows.Forms.SystemInformation.SmallIconSize.Width), attention);
+        Create(Math.Max(16, SystemInformation.SmallIconSize.Width), attention);
 
     /// <summary>
     /// The mark as a single multi-size .ico (PNG-compressed rasters).

@@ -65,10 +65,10 @@ internal sealed class MenuRenderer : ToolStripProfessionalRenderer
     /// </summary>
     protected override void OnRenderItemCheck(ToolStripItemImageRenderEventArgs e) =>
         // The accent-tinted check glyph.
-        System.Windows.Forms.TextRenderer.DrawText(
+        TextRenderer.DrawText(
             e.Graphics, "\uE73E", Theme.Icons, e.ImageRectangle, Theme.Accent,
-            System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter
-            | System.Windows.Forms.TextFormatFlags.NoPadding);
+            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
+            | TextFormatFlags.NoPadding);
 
     protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs e)
     {

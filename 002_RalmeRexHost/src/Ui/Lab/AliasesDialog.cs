@@ -18,10 +18,10 @@ internal sealed class AliasesDialog : ThemedDialog
 
     private readonly ConsoleServices _services;
     private readonly IReadOnlyList<string> _printers;
-    private readonly System.Windows.Forms.DataGridView _grid = new() { Height = 210, Width = 560 };
-    private readonly System.Windows.Forms.ComboBox _alias = new() { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDown, Width = 220 };
-    private readonly System.Windows.Forms.ComboBox _printer = new() { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 320 };
-    private readonly System.Windows.Forms.ComboBox _scope;
+    private readonly DataGridView _grid = new() { Height = 210, Width = 560 };
+    private readonly ComboBox _alias = new() { DropDownStyle = ComboBoxStyle.DropDown, Width = 220 };
+    private readonly ComboBox _printer = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 320 };
+    private readonly ComboBox _scope;
 
     public AliasesDialog(ConsoleServices services, IReadOnlyList<string> printers, string? selected)
         : base("Logical printers", "Web pages print to a logical name such as \"label\" instead of a printer's exact name, and each PC maps it to its own printer. Changing a mapping here takes effect for the next print.", 560)
@@ -33,7 +33,7 @@ internal sealed class AliasesDialog : ThemedDialog
         _grid.Columns.Add("printer", "Printer");
         _grid.Columns.Add("scope", "Saved for");
         _grid.Columns[0].Width = 140;
-        _grid.Columns[1].AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
+        _grid.Columns[1].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         _grid.Columns[2].Width = 150;
         AddWide(_grid);
 
@@ -56,11 +56,11 @@ internal sealed class AliasesDialog : ThemedDialog
         AddField("Printer", _printer, null);
         _scope = AddField("Save for", SettingsWriter.ScopePicker(services), null);
 
-        var assign = (System.Windows.Forms.Button)AddButton("Assign", ButtonKind.Primary, System.Windows.Forms.DialogResult.None, true);
+        var assign = AddButton("Assign", ButtonKind.Primary, DialogResult.None, true);
         assign.Click += async (_, _) => await AssignAsync();
-        var remove = (System.Windows.Forms.Button)AddButton("Remove selected", ButtonKind.Danger, System.Windows.Forms.DialogResult.None, true);
+        var remove = AddButton("Remove selected", ButtonKind.Danger, DialogResult.None, true);
         remove.Click += async (_, _) => await RemoveAsync();
-        AddButton("Close", ButtonKind.Secondary, System.Windows.Forms.DialogResult.Cancel, false);
+        AddButton("Close", ButtonKind.Secondary, DialogResult.Cancel, false);
 
         _grid.SelectionChanged += (_, _) =>
         {

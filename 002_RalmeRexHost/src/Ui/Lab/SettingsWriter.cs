@@ -14,7 +14,7 @@ internal static class SettingsWriter
     /// User scope writes straight to the account's file and always returns true. Machine scope
     /// returns whatever MachineSettings.RequestAsync reports.
     /// </summary>
-    public static async Task<bool> UpdatePrinterAsync(System.Windows.Forms.IWin32Window owner,
+    public static async Task<bool> UpdatePrinterAsync(IWin32Window owner,
         ConsoleServices s, SettingsScope scope, string printer, Func<PrinterSettings, PrinterSettings> update)
     {
         if (scope == SettingsScope.User)
@@ -33,7 +33,7 @@ internal static class SettingsWriter
         return await MachineSettings.RequestAsync(owner, next);
     }
 
-    public static async Task<bool> SetAliasAsync(System.Windows.Forms.IWin32Window owner,
+    public static async Task<bool> SetAliasAsync(IWin32Window owner,
         ConsoleServices s, SettingsScope scope, string alias, string printer)
     {
         if (scope == SettingsScope.User)
@@ -49,9 +49,9 @@ internal static class SettingsWriter
     }
 
     /// <summary>"Who does this apply to?"</summary>
-    public static System.Windows.Forms.ComboBox ScopePicker(ConsoleServices s)
+    public static ComboBox ScopePicker(ConsoleServices s)
     {
-        var combo = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 320 };
+        var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 320 };
         // When user settings are locked, only the machine entry is added. Index 0 then means
         // machine scope, which ScopeFrom allows for.
         if (UserScopeAllowed(s)) combo.Items.Add("Just me (this Windows account)");
@@ -63,6 +63,6 @@ internal static class SettingsWriter
     /// <summary>
     /// Index 0 means User only while user scope is allowed. Otherwise every choice maps to Machine.
     /// </summary>
-    public static SettingsScope ScopeFrom(System.Windows.Forms.ComboBox picker, ConsoleServices s)
+    public static SettingsScope ScopeFrom(ComboBox picker, ConsoleServices s)
         => UserScopeAllowed(s) && picker.SelectedIndex == 0 ? SettingsScope.User : SettingsScope.Machine;
 }
