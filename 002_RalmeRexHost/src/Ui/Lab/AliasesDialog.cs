@@ -51,7 +51,6 @@ internal sealed class AliasesDialog : ThemedDialog
         // Prefer the caller's printer only when it is installed; otherwise fall back to the first
         // printer, or to none when the list is empty, in which case Assign does nothing.
         _printer.SelectedItem = selected is not null && printers.Contains(selected) ? selected : printers.Count > 0 ? printers[0] : null;
-        // Mm(12.70) gives "12.7" and Mm(3) gives "3" under a point-decimal culture.
         AddField("Logical name", _alias, "1-40 letters, digits, '-' or '_'.");
         AddField("Printer", _printer, null);
         _scope = AddField("Save for", SettingsWriter.ScopePicker(services), null);
