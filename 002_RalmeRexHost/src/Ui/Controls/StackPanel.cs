@@ -41,10 +41,10 @@ sealed class StackPanel : Panel
             {
                 int height;
                 if (control is IHeightForWidth wrapper) height = wrapper.HeightForWidth(width);
-                else if (control?.AutoSize == true)
+                else if (control.AutoSize)
                     height = control.GetPreferredSize(new Size(width, 0)).Height;
-                else height = control!.Height;
-                control!.SetBounds(Padding.Left, y, width, height);
+                else height = control.Height;
+                control.SetBounds(Padding.Left, y, width, height);
                 var consumed = height + LogicalToDeviceUnits(Spacing);
                 y += consumed;
                 neededHeight += consumed;
