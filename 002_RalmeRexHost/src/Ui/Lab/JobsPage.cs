@@ -123,9 +123,9 @@ internal sealed class JobsPage : ConsolePage
     private static string When(DateTimeOffset at)
     {
         var local = at.ToLocalTime();
-        var ago = local.ToString("t", CultureInfo.CurrentCulture);
+        var time = local.ToString("t", CultureInfo.CurrentCulture);
         // Jobs from today show only the time; older ones prefix the short month and day.
-        return local.Date == DateTime.Today ? ago : local.ToString("MMM d", CultureInfo.CurrentCulture) + ", " + ago;
+        return local.Date == DateTime.Today ? time : local.ToString("MMM d", CultureInfo.CurrentCulture) + ", " + time;
     }
 
     private static string Kind(JobRecord j) => j.Mode switch
