@@ -200,10 +200,10 @@ internal sealed class SitesPage : ConsolePage
     /// <summary>Turns scopes into words for people. "print, devices.nfc" is not an answer to "what is this allowed to do".</summary>
     internal static string Describe(IEnumerable<string> scopes)
     {
-        var let = scopes.ToHashSet(StringComparer.Ordinal);
+        var given = scopes.ToHashSet(StringComparer.Ordinal);
         // Output follows the order of Scopes.All, not the caller's order, and drops any scope not
         // listed there. A scope in All without a word is shown under its raw name.
-        var words = Scopes.All.Where(let.Contains).Select(s => s switch
+        var words = Scopes.All.Where(given.Contains).Select(s => s switch
         {
             Scopes.PrintersRead => "see printers",
             Scopes.Print => "print",
