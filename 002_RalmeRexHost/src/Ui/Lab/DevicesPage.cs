@@ -155,14 +155,14 @@ internal sealed class DevicesPage : ConsolePage, IDeviceClient
         {
             // A claim is matched on vendor and product only, so two identical scales show the same
             // owner; OwnerId is null when nothing matches.
-            var claim = claims.FirstOrDefault(c => c.Device.VendorId == device.VendorId
+            var owner = claims.FirstOrDefault(c => c.Device.VendorId == device.VendorId
                                                    && c.Device.ProductId == device.ProductId).OwnerId;
             _hid.Rows.Add(
                 device.Product.Length > 0 ? device.Product : "(unnamed)",
                 device.Manufacturer,
                 device.VendorId + ":" + device.ProductId,
                 Kind(device),
-                claim is null ? "—" : names.GetValueOrDefault(claim, claim == "lab-console" ? "Lab Console" : "a page"));
+                owner is null ? "—" : names.GetValueOrDefault(owner, owner == "lab-console" ? "Lab Console" : "a page"));
         }
         FitHeight(_hid, _hid.Rows.Count, 10);
 
