@@ -383,12 +383,12 @@ internal sealed class PrintersPage : ConsolePage
             // An empty state (the no-selection case) draws the name alone with no chip.
             if (_state.Length == 0)
                 return;
-            var pill = TextRenderer.MeasureText(g, _state, Theme.Small);
+            var textSize = TextRenderer.MeasureText(g, _state, Theme.Small);
             // The chip is vertically centred and padded by 18 px horizontally and 8 px vertically
             // around the measured text; its corner radius is half its height, which makes it
             // pill-shaped.
-            var chip = new RectangleF(nameWidth + LogicalToDeviceUnits(12), (Height - pill.Height - LogicalToDeviceUnits(8)) / 2f,
-                pill.Width + LogicalToDeviceUnits(18), pill.Height + LogicalToDeviceUnits(8));
+            var chip = new RectangleF(nameWidth + LogicalToDeviceUnits(12), (Height - textSize.Height - LogicalToDeviceUnits(8)) / 2f,
+                textSize.Width + LogicalToDeviceUnits(18), textSize.Height + LogicalToDeviceUnits(8));
             var colors = Theme.ForStatus(_tone);
             using (var path = Theme.RoundedRect(chip, chip.Height / 2))
             using (var brush = new SolidBrush(colors.Soft))
@@ -458,8 +458,8 @@ internal sealed class PrintersPage : ConsolePage
 
             var x = bounds.Left + LogicalToDeviceUnits(28);
             var width = bounds.Right - x - LogicalToDeviceUnits(8);
-            var names = row.Printer.Name + (row.Printer.IsDefault ? "  ·  default" : "");
-            TextRenderer.DrawText(g, names, Theme.Strong, new Rectangle(x, bounds.Top + LogicalToDeviceUnits(4), width, LogicalToDeviceUnits(22)),
+            var title = row.Printer.Name + (row.Printer.IsDefault ? "  ·  default" : "");
+            TextRenderer.DrawText(g, title, Theme.Strong, new Rectangle(x, bounds.Top + LogicalToDeviceUnits(4), width, LogicalToDeviceUnits(22)),
                 Theme.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             var kind = row.Profile.Kind switch
             {
