@@ -25,9 +25,9 @@ internal static class SettingsWriter
         }
         // Only this printer's entry changes; everything else in the machine file is written
         // back unchanged.
-        var merged = s.PrinterSettings.Read(s.PrinterSettings.MachineFile);
+        var current = s.PrinterSettings.Read(s.PrinterSettings.MachineFile);
         // WithPrinter builds the new machine file contents from what was just read.
-        var next = JsonPrinterSettingsStore.WithPrinter(merged, printer, update);
+        var next = JsonPrinterSettingsStore.WithPrinter(current, printer, update);
         // The machine file is not written here; the merged settings are handed to
         // MachineSettings.RequestAsync, which decides the result.
         return await MachineSettings.RequestAsync(owner, next);
@@ -43,8 +43,8 @@ internal static class SettingsWriter
         }
         // Like UpdatePrinterAsync: the current machine file is read, only the alias is changed,
         // and the whole file is passed to RequestAsync.
-        var merged = s.PrinterSettings.Read(s.PrinterSettings.MachineFile);
-        var next = JsonPrinterSettingsStore.WithAlias(merged, alias, printer);
+        var current = s.PrinterSettings.Read(s.PrinterSettings.MachineFile);
+        var next = JsonPrinterSettingsStore.WithAlias(current, alias, printer);
         return await MachineSettings.RequestAsync(owner, next);
     }
 
