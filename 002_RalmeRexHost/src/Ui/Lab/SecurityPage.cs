@@ -115,7 +115,7 @@ internal sealed class SecurityPage : ConsolePage
                 policy.LockUserSettings ? "Locked: only IT's settings apply" : "Allowed (each Windows account)"),
             new KeyValueCard.Row("Secure connections (wss)", policy.EnableWss ? "On" : "Off (ws://localhost only)"),
             new KeyValueCard.Row("Requests per minute",
-                policy.MaxRequestsPerMinute <= 0 ? "Unlimited" : $"{policy.MaxRequestsPerMinute.ToString(System.Globalization.CultureInfo.CurrentCulture)}"),
+                policy.MaxRequestsPerMinute <= 0 ? "Unlimited" : policy.MaxRequestsPerMinute.ToString(System.Globalization.CultureInfo.CurrentCulture)),
         ]);
 
         // Installed root certificates. One PC can hold a built-in one and ones IT added, so the two
