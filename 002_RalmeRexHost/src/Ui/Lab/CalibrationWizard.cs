@@ -193,7 +193,7 @@ internal sealed class CalibrationWizard : ThemedDialog
     /// </summary>
     static string Describe(double mm, string positive, string negative)
         => mm == 0 ? $"0 mm {positive}"
-                   : Math.Abs(mm).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture)
+                   : Format.Mm(Math.Abs(mm))
                      + $" mm {(mm > 0 ? positive : negative)}";
 
     void Done(CalibrationResult result)
