@@ -135,15 +135,15 @@ internal static class AppIcon
         // + 16.64 × 0.2 = 14.848) = 15.
         var right = s * 0.88f;
         var trayTop = s * 0.30f;
-        using (var tray = new SolidBrush(Paper))
+        using (var paper = new SolidBrush(Paper))
         {
-            g.FillRectangle(tray, Snap(left + (right - left) * 0.20f), Snap(trayTop),
+            g.FillRectangle(paper, Snap(left + (right - left) * 0.20f), Snap(trayTop),
                 Snap((right - left) * 0.6f), Snap(s * 0.14f));
-            using var wall = Theme.RoundedRect(
+            using var body = Theme.RoundedRect(
                 new RectangleF(Snap(left), Snap(trayTop + s * 0.16f), Snap(right - left), Snap(s * 0.26f)),
                 s * 0.05f);
-            g.FillPath(tray, wall);
-            g.FillRectangle(tray, Snap(left + (right - left) * 0.20f), Snap(trayTop + s * 0.36f),
+            g.FillPath(paper, body);
+            g.FillRectangle(paper, Snap(left + (right - left) * 0.20f), Snap(trayTop + s * 0.36f),
                 Snap((right - left) * 0.6f), Snap(s * 0.22f));
         }
         // The output slot in charcoal, and ruled lines on the sheet at larger sizes.
