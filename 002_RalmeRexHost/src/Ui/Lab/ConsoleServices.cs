@@ -54,7 +54,7 @@ internal sealed class ConsoleServices
     }
 
     // Checked at most every few minutes.
-    private System.DateTime _htmlCheckedAt;
+    private DateTime _htmlCheckedAt;
     /// <summary>
     /// Starts true, so HTML is reported available until the first check runs.
     /// </summary>
@@ -64,8 +64,8 @@ internal sealed class ConsoleServices
     {
         // The runtime lookup is cached for five minutes, and the cached value is returned until
         // then, even if it was false.
-        if (System.DateTime.UtcNow - _htmlCheckedAt < TimeSpan.FromMinutes(5)) return _htmlAvailable;
-        _htmlCheckedAt = System.DateTime.UtcNow;
+        if (DateTime.UtcNow - _htmlCheckedAt < TimeSpan.FromMinutes(5)) return _htmlAvailable;
+        _htmlCheckedAt = DateTime.UtcNow;
         try
         {
             _htmlAvailable = Microsoft.Web.WebView2.Core.CoreWebView2Environment
