@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using RalmeRex.Core.Protocol;
 using RalmeRex.Host.Ui.Controls;
+using RalmeRex.Host.Ui.Lab;
 
 namespace RalmeRex.Host.Ui;
 
@@ -18,13 +19,13 @@ internal sealed class AboutDialog : ThemedDialog
         "RalmeRex",
         "Silent printing from web pages to the printers on this PC, with certificates you control.", width: 440)
     {
-        AddWide(new MeterPlate { Height = 104, Width = 440 }).Meter.Value = "1.048596";
+        AddWide(new MeterPlate { Height = 104, Width = 440 }).Meter.Value = HealthReport.MeterValue;
 
         var info = typeof(AboutDialog).Assembly
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? ProtocolInfo.AgentVersion;
         // Takes the text after '+' as the build. For example, "2.1.0+abcdef1234567890" gives
-        // "abcdef1234567890", which line 177 shortens to "abcdef123456". Without a '+', the Build
+        // "abcdef1234567890", which the Build row shortens to "abcdef123456". Without a '+', the Build
         // row is omitted.
         var build = info.Contains('+') ? info[(info.IndexOf('+') + 1)..] : null;
 
