@@ -125,7 +125,7 @@ public sealed class DiagnosticsExporter
         {
             ["generated"] = now.ToString("O"),
             ["agent"] = ProtocolInfo.AgentVersion,
-            ["protocol"] = 2,
+            ["protocol"] = ProtocolInfo.ProtocolVersion,
             ["os"] = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
             ["dotnet"] = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription,
             ["webView2"] = webView2Version,

@@ -32,7 +32,7 @@ internal static class SelfTest
 
         var checks = new List<Check>();
 
-        checks.Add(new Check("agent", "ok", $"RalmeRex {ProtocolInfo.AgentVersion}, protocol 2"));
+        checks.Add(new Check("agent", "ok", $"RalmeRex {ProtocolInfo.AgentVersion}, protocol {ProtocolInfo.ProtocolVersion}"));
         checks.Add(new Check("executable", "ok", Environment.ProcessPath ?? "(unknown)"));
         checks.Add(new Check("packaging", "ok", SelfInstaller.IsSingleFile
             ? "single file (managed assemblies and native libraries come out of the bundle)"

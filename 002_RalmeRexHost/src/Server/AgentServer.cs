@@ -209,7 +209,7 @@ public sealed class AgentServer
             {
                 ["name"] = "RalmeRex",
                 ["version"] = ProtocolInfo.AgentVersion,
-                ["protocol"] = 2,
+                ["protocol"] = ProtocolInfo.ProtocolVersion,
                 ["secure"] = ctx.Request.IsHttps
             }.ToJsonString()).ConfigureAwait(false);
             return;

@@ -72,7 +72,7 @@ public sealed class Dispatcher
         {
             ["name"] = "RalmeRex",
             ["version"] = ProtocolInfo.AgentVersion,
-            ["protocol"] = 2,
+            ["protocol"] = ProtocolInfo.ProtocolVersion,
             ["secure"] = s.IsSecure,
         })),
 
@@ -89,7 +89,7 @@ public sealed class Dispatcher
                 ["message"] = validation.Message,
                 ["origin"] = s.Security.OriginText,
                 ["mode"] = _policy.Policy.Mode.ToString().ToLowerInvariant(),
-                ["protocol"] = 2,
+                ["protocol"] = ProtocolInfo.ProtocolVersion,
                 ["challenge"] = s.Security.Challenge,
                 ["certificate"] = validation.Leaf is null ? null : new JsonObject
                 {
