@@ -63,7 +63,7 @@ public sealed class ClientSession : IAsyncDisposable, IDeviceClient
                 if (result.MessageType == WebSocketMessageType.Close) break;
 
                 message.Write(buffer, 0, result.Count);
-                if (message.Length > 128L * 1024 * 1024)
+                if (message.Length > ProtocolInfo.MaxMessageBytes)
                 {
                     await _socket.CloseAsync(WebSocketCloseStatus.MessageTooBig, "Message too large", ct)
                         .ConfigureAwait(false);
