@@ -460,18 +460,18 @@ internal static class SelfInstaller
         // The hive decides who sees the entry: LocalMachine starts the agent for every user,
         // CurrentUser for this account only.
         RegistryKey hive = scope == InstallScope.Machine ? Registry.LocalMachine : Registry.CurrentUser;
-        using RegistryKey key = hive.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run")
+        using RegistryKey key = hive.CreateSubKey(InstallPlan.RunKey)
             ?? throw new IOException("Could not open Software\\Microsoft\\Windows\\CurrentVersion\\Run.");
-        key.SetValue("RalmeRex", target.RunCommand, RegistryValueKind.String);
+        key.SetValue(InstallPlan.RunValueName, target.RunCommand, RegistryValueKind.String);
         outcome.Steps.Add($"Starts at sign-in ({(scope == InstallScope.Machine ? "every user" : "this account")}).");
 
         // A machine-wide agent replaces the per-account start-up entry rather than running beside it.
         if (scope == InstallScope.Machine)
         {
-            using RegistryKey? own = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", writable: true);
-            if (own?.GetValue("RalmeRex") is not null)
+            using RegistryKey? own = Registry.CurrentUser.OpenSubKey(InstallPlan.RunKey, writable: true);
+            if (own?.GetValue(InstallPlan.RunValueName) is not null)
             {
-                own.DeleteValue("RalmeRex", throwOnMissingValue: false);
+                own.DeleteValue(InstallPlan.RunValueName, throwOnMissingValue: false);
                 outcome.Steps.Add("Removed the old per-account start-up entry (the machine-wide one replaces it).");
             }
         }
