@@ -32,9 +32,9 @@ public sealed class CrlFetcher : IDisposable
     public async Task RefreshAsync(bool force = false)
     {
         var policy = _policy.Policy;
-        if ((policy.CrlUrls.Count == 0)
-            || ((!force) && (LastSuccess is { } last)
-                && (DateTimeOffset.Now - last < TimeSpan.FromHours(Math.Max(1, policy.CrlRefreshHours)))))
+        if (policy.CrlUrls.Count == 0
+            || (!force && LastSuccess is { } last
+                && DateTimeOffset.Now - last < TimeSpan.FromHours(Math.Max(1, policy.CrlRefreshHours))))
             return;
         // Skips a refresh that overlaps one already in progress; a forced refresh during that time
         // is dropped, not queued.

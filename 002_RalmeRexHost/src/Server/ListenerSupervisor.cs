@@ -35,7 +35,7 @@ public sealed class ListenerSupervisor : IDisposable
     {
         // Only reports the pause once the stop has finished; while it is still pending the
         // listener is shown as listening.
-        if ((_suspended) && (!server.IsListening)) return "paused while another Windows user is active";
+        if (_suspended && !server.IsListening) return "paused while another Windows user is active";
         return server.IsListening ? "listening" : server.StandbyReason ?? "starting";
     }
 
@@ -70,7 +70,7 @@ public sealed class ListenerSupervisor : IDisposable
         _ = Task.Run(async () =>
         {
             // Give binding a few attempts, then leave it to the timer.
-            for (var attempt = 0; (attempt < 10) && (!server.IsListening) && (!_suspended); attempt++)
+            for (var attempt = 0; attempt < 10 && !server.IsListening && !_suspended; attempt++)
             {
                 await TryBindAsync().ConfigureAwait(false);
                 if (!server.IsListening) await Task.Delay(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
