@@ -26,8 +26,8 @@ public sealed class AgentPaths
     public string? IgnoredTrustOverride { get; }
 
     /// <summary>
-    /// InstallDir's initializer runs before this constructor body, so it is already set when line
-    /// 41 reads it.
+    /// InstallDir's initializer runs before this constructor body, so it is already set when the
+    /// install trust folder is built from it.
     /// </summary>
     public AgentPaths(string? policyOverride = null, string? trustOverride = null, bool allowOverrides = true)
     {
