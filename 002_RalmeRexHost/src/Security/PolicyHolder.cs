@@ -108,7 +108,7 @@ public sealed class PolicyHolder : IDisposable
     public IReadOnlyList<string> IgnoredOverrides =>
         new[] { _paths.IgnoredPolicyOverride is { } p ? $"--policy {p}" : null,
                 _paths.IgnoredTrustOverride is { } t ? $"--trust-dir {t}" : null }
-            .Where(s => s is not null)!.ToArray()!;
+            .Where(s => s is not null).ToArray()!;
 
     /// <summary>Fired on a successful reload so open connections can re-validate themselves</summary>
     public event Action? Reloaded;
