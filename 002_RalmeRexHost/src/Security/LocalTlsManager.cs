@@ -103,7 +103,7 @@ public sealed class LocalTlsManager(string directory, ILogger<LocalTlsManager> l
             var certPem = File.ReadAllText(CaCertPath);
             // CreateFromPem pairs the certificate with its key and throws CryptographicException
             // when they do not match, which counts as a corrupt store.
-            return X509Certificate2.CreateFromPem(certPem.AsSpan(), keyPem.AsSpan());
+            return X509Certificate2.CreateFromPem(certPem, keyPem);
         }
         catch (Exception e) when (e is CryptographicException or IOException)
         {
