@@ -62,10 +62,9 @@ internal static class MachineSettings
         await File.WriteAllTextAsync(request, JsonPrinterSettingsStore.Serialize(shape));
         try
         {
-            var exe = Environment.ProcessPath!;
             // Inside this initializer, Verb is ProcessStartInfo.Verb, not the constant above.
             // "runas" only takes effect with UseShellExecute.
-            var start = new ProcessStartInfo(exe, $"{Verb} \"{request}\"")
+            var start = new ProcessStartInfo(Environment.ProcessPath!, $"{Verb} \"{request}\"")
             {
                 UseShellExecute = true,
                 Verb = "runas",
