@@ -180,7 +180,7 @@ internal static class SelfTest
             return (new Check("WebView2 (HTML to PDF)", ok ? "ok" : "fail",
                 ok ? $"WebView2Loader resolved; rendered {pdf.Length.ToString(CultureInfo.InvariantCulture)} bytes of PDF" : "the renderer returned something that is not a PDF"), ok ? pdf : null);
         }
-        catch (ProtocolException ex) when (ex.Code == "unsupported")
+        catch (ProtocolException ex) when (ex.Code == ErrorCodes.Unsupported)
         {
             // No runtime, no WebView2: only HTML printing is unavailable. That is configuration, not a broken build.
             return (new Check("WebView2 (HTML to PDF)", "warn", "the WebView2 runtime is not installed on this PC (HTML printing needs it; raw and PDF printing do not)"), null);

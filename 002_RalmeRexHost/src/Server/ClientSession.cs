@@ -118,13 +118,13 @@ public sealed class ClientSession : IAsyncDisposable, IDeviceClient
         try
         {
             request = JsonSerializer.Deserialize<RequestEnvelope>(text, ProtocolJson.Options)
-                      ?? throw new ProtocolException("bad_request", "Empty message.");
+                      ?? throw new ProtocolException(ErrorCodes.BadRequest, "Empty message.");
             response.Uid = request.Uid;
             response.Result = await _dispatcher.HandleAsync(this, request, ct).ConfigureAwait(false);
         }
         catch (JsonException ex)
         {
-            response.Error = new ErrorInfo { Code = "bad_request", Message = "Message is not valid JSON: " + ex.Message };
+            response.Error = new ErrorInfo { Code = ErrorCodes.BadRequest, Message = "Message is not valid JSON: " + ex.Message };
         }
         catch (ProtocolException ex)
         {
@@ -142,7 +142,7 @@ public sealed class ClientSession : IAsyncDisposable, IDeviceClient
             _log.LogError(ex, "Unexpected error handling a request from {Origin}", Security.OriginText);
             // An unexpected exception's own message is passed back to the client as the error
             // text.
-            response.Error = new ErrorInfo { Code = "internal", Message = ex.Message };
+            response.Error = new ErrorInfo { Code = ErrorCodes.Internal, Message = ex.Message };
         }
 
         // This line is reached for every request that was not cancelled. Uid stays unset if the

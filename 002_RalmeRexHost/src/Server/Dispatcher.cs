@@ -175,7 +175,7 @@ public sealed class Dispatcher
             // Absent → every printer.
             var names = a["names"] is JsonArray list
                 ? list.Select(n => _printing.ResolvePrinter(n is JsonValue v && v.TryGetValue(out string? text)
-                    ? text : throw new ProtocolException("bad_request", "'names' must be printer names."))
+                    ? text : throw new ProtocolException(ErrorCodes.BadRequest, "'names' must be printer names."))
                     // Tracked under its real name, so Stop — which omits names — still finds these.
                     .Name).ToList()
                 : _backend.ListPrinters().Select(p => p.Name).ToList();
@@ -206,7 +206,7 @@ public sealed class Dispatcher
             // The policy lock is checked before the arguments, so a locked machine refuses even a
             // malformed request.
             if (_policy.Policy.LockUserSettings)
-                throw new ProtocolException("not_allowed", "Printer settings on this computer are managed by IT.");
+                throw new ProtocolException(ErrorCodes.NotAllowed, "Printer settings on this computer are managed by IT.");
             var alias = Required(a, "alias");
             var printer = OptionalString(a, "name");
             // Only a non-blank name is resolved. A blank or absent one is passed to SetAlias as
@@ -278,7 +278,7 @@ public sealed class Dispatcher
                 }
                 catch (JsonException error)
                 {
-                    throw new ProtocolException("bad_request", "Invalid print request: " + error.Message);
+                    throw new ProtocolException(ErrorCodes.BadRequest, "Invalid print request: " + error.Message);
                 }
                 // The clock starts only after the request parsed. A malformed print request never
                 // reaches the job history.
@@ -329,7 +329,7 @@ public sealed class Dispatcher
     {
         // An empty payload is refused up front rather than surfacing as a JSON error.
         if (string.IsNullOrEmpty(envelope.Payload))
-            throw new ProtocolException("bad_request", "Missing 'payload'.");
+            throw new ProtocolException(ErrorCodes.BadRequest, "Missing 'payload'.");
 
         RequestPayload request;
         try
@@ -339,7 +339,7 @@ public sealed class Dispatcher
         }
         catch (JsonException error)
         {
-            throw new ProtocolException("bad_request", "Payload is not valid JSON: " + error.Message);
+            throw new ProtocolException(ErrorCodes.BadRequest, "Payload is not valid JSON: " + error.Message);
         }
 
         // An unknown call is rejected before the gate is asked, so the gate only ever sees names
@@ -372,7 +372,7 @@ public sealed class Dispatcher
     {
         var value = OptionalString(args, key);
         // An empty string counts as missing, just like an absent key.
-        return string.IsNullOrEmpty(value) ? throw new ProtocolException("bad_request", $"Missing '{key}'.") : value;
+        return string.IsNullOrEmpty(value) ? throw new ProtocolException(ErrorCodes.BadRequest, $"Missing '{key}'.") : value;
     }
 
     /// <summary>
@@ -383,13 +383,13 @@ public sealed class Dispatcher
         args[key] is { } node
             ? node is JsonValue value && value.TryGetValue(out string? text)
                 ? text
-                : throw new ProtocolException("bad_request", $"'{key}' must be a string.")
+                : throw new ProtocolException(ErrorCodes.BadRequest, $"'{key}' must be a string.")
             : null;
 
     /// <summary>The vendorId/productId/usagePage/serial a device is picked by.</summary>
     private static HidSelector HidArgs(JsonObject args) => HidSelector.Create(
-        OptionalId(args, "vendorId") ?? throw new ProtocolException("bad_request", "Missing 'vendorId'."),
-        OptionalId(args, "productId") ?? throw new ProtocolException("bad_request", "Missing 'productId'."),
+        OptionalId(args, "vendorId") ?? throw new ProtocolException(ErrorCodes.BadRequest, "Missing 'vendorId'."),
+        OptionalId(args, "productId") ?? throw new ProtocolException(ErrorCodes.BadRequest, "Missing 'productId'."),
         OptionalId(args, "usagePage"),
         OptionalString(args, "serial"));
 
@@ -406,7 +406,7 @@ public sealed class Dispatcher
         ? i
         : args[key] is JsonValue d && d.TryGetValue(out double f)
             ? (int)f
-            : args[key] is null ? null : throw new ProtocolException("bad_request", $"'{key}' must be a number.");
+            : args[key] is null ? null : throw new ProtocolException(ErrorCodes.BadRequest, $"'{key}' must be a number.");
 
     private static JsonNode? ToJson<T>(T value) => JsonSerializer.SerializeToNode(value, ProtocolJson.Options);
 

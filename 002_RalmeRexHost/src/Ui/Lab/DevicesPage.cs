@@ -261,7 +261,7 @@ internal sealed class DevicesPage : ConsolePage, IDeviceClient
             _testTimer.Stop();
             _testTimer.Start();
         }
-        catch (ProtocolException ex) when (ex.Code == "device_busy")
+        catch (ProtocolException ex) when (ex.Code == ErrorCodes.DeviceBusy)
         {
             _scaleText = "In use by a page";
             _scaleDetail = "Readings appear here while it streams";
