@@ -10,7 +10,7 @@ WINE_ENV_REPO=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 RALMEREX_HOME=${RALMEREX_HOME:-$HOME/.ralmerex}
 export WINEPREFIX=${WINEPREFIX:-$RALMEREX_HOME/wine} WINEDEBUG=${WINEDEBUG:--all}
 LABEL_OUT=${LABEL_OUT:-$RALMEREX_HOME/label-printer.out}
-RALMEREX_PROJECT=${RALMEREX_PROJECT:-$WINE_ENV_REPO/002_RalmeRexHost}
+RALMEREX_PROJECT=${RALMEREX_PROJECT:-$WINE_ENV_REPO/RalmeRex.Host}
 # Debian's Wine on an Arm machine runs only Arm64 Windows programs.
 [ "$(uname -m)" = aarch64 ] && WINE_ENV_RID=win-arm64 || WINE_ENV_RID=win-x64
 RALMEREX_OUT=${RALMEREX_OUT:-$WINE_ENV_REPO/out/$WINE_ENV_RID}
